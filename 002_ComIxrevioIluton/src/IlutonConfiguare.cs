@@ -692,10 +692,9 @@ namespace Com.Ixrevio.Iluton
                     logger.Error("Failed to open source = " + source);
                     return false;
                 }
-                // List.Contains compares case-sensitively, unlike registry names, so callers must
-                // pass names in the exact case they were created with. This method returns false
-                // both when the name is absent and when the parent key cannot be opened.
-                bool contain = new List<string>(rKey.GetSubKeyNames()).Contains(key);
+                // Registry names are case-insensitive, so the lookup is too. This method returns
+                // false both when the name is absent and when the parent key cannot be opened.
+                bool contain = new List<string>(rKey.GetSubKeyNames()).Contains(key, StringComparer.OrdinalIgnoreCase);
                 rKey.Close();
                 return contain;
             }

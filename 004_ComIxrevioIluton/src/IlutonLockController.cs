@@ -5,6 +5,8 @@ using System.Text;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Timers;
+using Com.Ixrevio.Iluton.API;
+using static Com.Ixrevio.Iluton.API.Win32Native;
 
 namespace Com.Ixrevio.Iluton
 {

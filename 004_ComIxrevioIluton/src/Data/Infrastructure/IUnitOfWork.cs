@@ -1,0 +1,7 @@
+namespace Com.Ixrevio.Iluton.Data.Infrastructure
+{
+    public interface IUnitOfWork
+    {
+        void Commit();
+    }
+}
