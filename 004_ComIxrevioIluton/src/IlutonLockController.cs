@@ -294,8 +294,6 @@ namespace Com.Ixrevio.Iluton
 
                     case IlutonLockControllerCommand.CheckInputLockWorkStation:
 
-                        if (datas[1][0] != 0x00) return;
-
                         if (datas[1][0] == 0x00)
                         {
                             ArrivedLockCommandCount = 0;
@@ -332,7 +330,7 @@ namespace Com.Ixrevio.Iluton
 
                         logger.Info("Lock command >> count >> " + ArrivedLockCommandCount.ToString());
 
-                        bool lastInputInfo = !Win32Native.GetLastInputInfo(ref lastInPutNfo);
+                        bool lastInputInfo = Win32Native.GetLastInputInfo(ref lastInPutNfo);
                         long tick = Environment.TickCount - lastInPutNfo.dwTime;
 
                         logger.Info(String.Format("CheckInputLockWorkStation: lastInputInfo = {0}", lastInputInfo));
