@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Data.Linq.Mapping;
 using System.IO;
 using System.Linq;
 using Com.Ixrevio.Iluton;

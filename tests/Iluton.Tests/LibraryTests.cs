@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Linq.Mapping;
-using System.IO;
 using System.Linq;
 using Com.Ixrevio.Iluton;
 using Xunit;
