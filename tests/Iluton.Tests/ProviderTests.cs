@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Com.Ixrevio.Iluton;
 using CredProvider.NET.Interop2;
@@ -15,6 +18,27 @@ namespace Iluton.Tests
             public int GetSid(out string sid) { sid = "S-1-5-21-1111-2222-3333-1001"; return 0; }
             public int GetProviderID(out Guid providerID) { providerID = CredentialProviderConstant.Identity_LocalUserProvider; return 0; }
             public int GetStringValue(ref _tagpropertykey key, out string stringValue) { stringValue = @"PC\tester"; return 0; }
+        }
+
+        private class FieldEvents : ICredentialProviderCredentialEvents2
+        {
+            public readonly List<string> Calls = new List<string>();
+            public int SetFieldState(ICredentialProviderCredential pcpc, uint dwFieldID, _CREDENTIAL_PROVIDER_FIELD_STATE cpfs) { Calls.Add(dwFieldID + ":" + cpfs); return 0; }
+            public int SetFieldString(ICredentialProviderCredential pcpc, uint dwFieldID, string psz) { Calls.Add(dwFieldID + ":" + psz); return 0; }
+            public int SetFieldComboBoxSelectedItem(ICredentialProviderCredential pcpc, uint dwFieldID, uint dwSelectedItem) { Calls.Add(dwFieldID + ":" + dwSelectedItem); return 0; }
+            public int BeginFieldUpdates() { return 0; }
+            public int EndFieldUpdates() { return 0; }
+        }
+
+        // The credential SetUserArray built for the test's user, given the cards as the controller's configuration gives them.
+        private static ICredentialProviderCredential2 Credential(IlutonProvider provider, Dictionary<ulong, string> cards, ulong selected)
+        {
+            provider.SetUsageScenario(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION, 0);
+            provider.SetUserArray(new Users());
+            var list = (IList)typeof(IlutonProvider).GetField("IlutonCredentialsFromUserArray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider);
+            var credential = list[0];
+            credential.GetType().GetMethod("SetIlutonTag").Invoke(credential, new object[] { cards, selected });
+            return (ICredentialProviderCredential2)credential;
         }
 
         [Fact]
@@ -64,6 +88,78 @@ namespace Iluton.Tests
             Assert.Equal(uint.MaxValue, byDefault);
             Assert.Equal(HRESULT._E_INVALIDARG, provider.GetCredentialAt(0, out var credential));
             Assert.Null(credential);
+            provider.UnAdvise();
+        }
+
+        [Fact]
+        public void CardComboboxListsTheCardsAndChoosingOneIsReported()
+        {
+            var provider = new IlutonProvider();
+            var credential = Credential(provider, new Dictionary<ulong, string> { { 11, "Card A" }, { 22, "Card B" } }, 22);
+            Assert.Equal(HRESULT._S_OK, credential.GetUserSid(out string sid));
+            Assert.Equal("S-1-5-21-1111-2222-3333-1001", sid);
+            Assert.Equal(HRESULT._S_OK, credential.GetComboBoxValueCount(2, out uint items, out uint selected));
+            Assert.Equal(3u, items);
+            Assert.Equal(2u, selected);
+            credential.GetComboBoxValueAt(2, 0, out string none);
+            credential.GetComboBoxValueAt(2, 1, out string first);
+            Assert.Equal(new[] { "-- Unselected --", "Card A" }, new[] { none, first });
+            Assert.Equal(HRESULT._E_NOTIMPL, credential.GetComboBoxValueAt(2, 3, out _));
+            Assert.Equal(HRESULT._E_NOTIMPL, credential.GetComboBoxValueCount(1, out _, out _));
+
+            var chosen = new List<string>();
+            credential.GetType().GetEvent("TagSelectedChanged").AddEventHandler(credential, new Action<string, ulong>((s, id) => chosen.Add(s + "/" + id)));
+            Assert.Equal(HRESULT._S_OK, credential.SetComboBoxSelectedValue(2, 1));
+            Assert.Equal(HRESULT._S_OK, credential.SetComboBoxSelectedValue(2, 1));
+            Assert.Equal(HRESULT._S_OK, credential.SetComboBoxSelectedValue(2, 0));
+            Assert.Equal(HRESULT._E_INVALIDARG, credential.SetComboBoxSelectedValue(2, 3));
+            Assert.Equal(new[] { "S-1-5-21-1111-2222-3333-1001/11" }, chosen);
+            provider.UnAdvise();
+        }
+
+        [Fact]
+        public void WithoutCardsTheComboboxIsHiddenAndThePasswordIsAskedFor()
+        {
+            var provider = new IlutonProvider();
+            var credential = Credential(provider, new Dictionary<ulong, string>(), 0);
+            credential.GetFieldState(2, out var state, out _);
+            credential.GetStringValue(1, out string header);
+            Assert.Equal(_CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN, state);
+            Assert.Equal("iLUTon is disabled. Please type in password to unlock your computer", header);
+            Assert.Equal(HRESULT._E_INVALIDARG, credential.GetFieldState(3, out _, out _));
+            Assert.Equal(HRESULT._E_INVALIDARG, credential.SetStringValue(1, "typed"));
+            provider.UnAdvise();
+        }
+
+        [Fact]
+        public void WrongPasswordIsReportedAndTheCardsAreHidden()
+        {
+            var provider = new IlutonProvider();
+            var credential = Credential(provider, new Dictionary<ulong, string> { { 11, "Card A" } }, 11);
+            var events = new FieldEvents();
+            Assert.Equal(HRESULT._S_OK, credential.Advise(events));
+            Assert.Equal(HRESULT._S_OK, credential.ReportResult(unchecked((int)NtStatus.LogonFailure), (int)NtStatus.Success, out string text, out var icon));
+            Assert.Equal("Incorrect password or username.", text);
+            Assert.Equal(_CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR, icon);
+            Assert.Equal(new[] { "2:CPFS_HIDDEN", "1:iLUTon is disabled. Please type in password to unlock your computer" }, events.Calls);
+
+            events.Calls.Clear();
+            credential.ReportResult(0, 0, out text, out icon);
+            Assert.Equal("Undefine Message", text);
+            Assert.Equal(_CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_WARNING, icon);
+            Assert.Empty(events.Calls);
+            provider.UnAdvise();
+        }
+
+        [Fact]
+        public void WithoutAPasswordNothingIsSerialized()
+        {
+            var provider = new IlutonProvider();
+            var credential = Credential(provider, new Dictionary<ulong, string> { { 11, "Card A" } }, 11);
+            Assert.Equal(-1, credential.GetSerialization(out var response, out var serialization, out _, out _));
+            Assert.Equal(_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED, response);
+            Assert.Equal(IntPtr.Zero, serialization.rgbSerialization);
+            Assert.Equal(0u, serialization.cbSerialization);
             provider.UnAdvise();
         }
     }
