@@ -46,5 +46,15 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             viewModel = new CardDetailModel(ilutonUser, isEnable, listTag, listSID, securityIdentifier);
             DataContext = viewModel;
         }
+
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            viewModel.Password = ((PasswordBox)sender).Password;
+        }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }

@@ -987,7 +987,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
         /// already exists is never rewritten. Any language other than "JP" gets the English
         /// resource. All errors are swallowed.
         /// </summary>
-        private void OpenFileSuport(ScanAllElementsState type, string fileName, string language)
+        internal static void OpenFileSuport(ScanAllElementsState type, string fileName, string language)
         {
 
             string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ILUTon\\Help\\";

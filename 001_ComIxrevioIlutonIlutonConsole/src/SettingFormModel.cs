@@ -543,7 +543,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             try
             {
 
-                // Distance and delay are copied into _Param only when they change. The cast
+                // Distance and delay are copied into _Param and handed to the monitor form only when they change. The cast
                 // truncates, so a distance of 2.7 is reported as 2.
                 if ((int)unlockDistance != lastDistanceSet || timeToLockIndex != lastTimeToLockIndexSet)
                 {
@@ -551,6 +551,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                     lastTimeToLockIndexSet = timeToLockIndex;
                     _Param.Distance = lastDistanceSet;
                     _Param.DelayIndex = lastTimeToLockIndexSet;
+                    Monitor.Instance.HandleSetParams(lastDistanceSet, lastTimeToLockIndexSet);
                 }
                 _Param.RSSI = rssi;
                 _Param.Voltage = voltage;
@@ -1028,7 +1029,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 if (!lockController.GetListSIDConfig(out sids))
                 {
                 }
-                IlutonUser user = new IlutonUser(license[0]);
+                IlutonUser user = new IlutonUser(license[0], null);
 
 
                 // Only the current session's SID is offered. The list is empty if that account is

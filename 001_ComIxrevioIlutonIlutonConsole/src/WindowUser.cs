@@ -1,4 +1,3 @@
-using Com.Ixrevio.Iluton.IlutonConsole.FormController;
 using System;
 using System.Security.Principal;
 

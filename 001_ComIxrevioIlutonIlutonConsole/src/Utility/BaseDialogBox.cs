@@ -1,12 +1,10 @@
 using Com.Ixrevio.Iluton.IlutonConsole.Utility;
-using Iluton.Lib.Rfid;
 using MaterialDesignThemes.Wpf;
 using System.Management;
 using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using WinSCard;
 
 namespace Com.Ixrevio.Iluton.IlutonConsole.Utility
 {

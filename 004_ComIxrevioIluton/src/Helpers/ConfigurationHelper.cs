@@ -5,11 +5,12 @@ namespace Com.Ixrevio.Iluton.Helpers
     public static class ConfigurationHelper
     {
         /// <summary>
-        /// The warning setting the monitor writes ("Disable" turns the configuration warning off).
+        /// The console message box's "do not show again" answer ("yes" stops the automatic
+        /// configuration warning); the installer deletes it.
         /// </summary>
         public static string FileConfigDiaglog
         {
-            get => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ILUTon\\config_warning.config";
+            get => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ILUTon\\config_dialog.config";
         }
 
         /// <summary>
