@@ -144,8 +144,9 @@ namespace Com.Ixrevio.Iluton
 
         /// <summary>
         /// Packs the structure and, after it, the three strings into the buffer; each Buffer then
-        /// holds its string's offset from the start, as the authentication package expects. The
-        /// caller allocates the buffer with room for the structure and the strings.
+        /// holds its string's offset from the start, as the authentication package expects, and the
+        /// strings KerbInteractiveUnlockLogonInit allocated are cleared and freed. The caller
+        /// allocates the buffer with room for the structure and the strings.
         /// </summary>
         public static int KerbInteractiveUnlockLogonPack(KERB_INTERACTIVE_UNLOCK_LOGON kiul, ref IntPtr buffer)
         {
@@ -163,6 +164,7 @@ namespace Com.Ixrevio.Iluton
             var bytes = new byte[value.Length];
             if (value.Length > 0) Marshal.Copy(value.Buffer, bytes, 0, value.Length);
             Marshal.Copy(bytes, 0, IntPtr.Add(buffer, offset), bytes.Length);
+            Marshal.ZeroFreeGlobalAllocUnicode(value.Buffer);
             value.Buffer = new IntPtr(offset);
             offset += bytes.Length;
             return value;
