@@ -800,6 +800,7 @@ namespace Com.Ixrevio.Iluton
             try
             {
                 int dVoltage = -1;
+                int isLock = 1;
                 byte[] rd = new byte[4];
 
                 if (Double.IsNaN(rssi))
@@ -818,12 +819,12 @@ namespace Com.Ixrevio.Iluton
                 }
                 rd[1] = (byte)((dVoltage >> 8) & 0xFF);
                 rd[2] = (byte)(dVoltage & 0xFF);
-                ilutonJudgment.AddRecord(id, rssi);
 
                 if (isWorkStationLocked == true)
                 {
                     rd[3] = 0;
                     LockServerSend(IlutonLockControllerCommand.ReceivedPacketInfo, rd);
+                    ilutonJudgment.AddRecord(id, rssi);
 
 
                     DateTime currentTime = DateTime.Now.Date;
@@ -848,6 +849,8 @@ namespace Com.Ixrevio.Iluton
                             LockServerSend(IlutonLockControllerCommand.ConnectPollPacket, rd);
                         }
                     }
+                    if (isLock == 1)
+                        return;
                     LockHandle(rssi, voltage);
                 }
             }

@@ -294,6 +294,8 @@ namespace Com.Ixrevio.Iluton
 
                     case IlutonLockControllerCommand.CheckInputLockWorkStation:
 
+                        if (datas[1][0] != 0x00) return;
+
                         if (datas[1][0] == 0x00)
                         {
                             ArrivedLockCommandCount = 0;
@@ -330,7 +332,7 @@ namespace Com.Ixrevio.Iluton
 
                         logger.Info("Lock command >> count >> " + ArrivedLockCommandCount.ToString());
 
-                        bool lastInputInfo = Win32Native.GetLastInputInfo(ref lastInPutNfo);
+                        bool lastInputInfo = !Win32Native.GetLastInputInfo(ref lastInPutNfo);
                         long tick = Environment.TickCount - lastInPutNfo.dwTime;
 
                         logger.Info(String.Format("CheckInputLockWorkStation: lastInputInfo = {0}", lastInputInfo));
