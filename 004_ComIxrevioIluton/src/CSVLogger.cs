@@ -53,6 +53,7 @@ namespace Com.Ixrevio.Iluton
                 if (!File.Exists(LogPath + time.ToString("yyyy-MM-dd") + "_" + FullName + "_" + Email + ".csv"))
                 {
                     fileName = LogPath + time.ToString("yyyy-MM-dd") + "_" + FullName + "_" + Email + ".csv";
+                    tw?.Close();
                     tw = new StreamWriter(new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read), Encoding.UTF8);
                     AddInitInfo(FullName, Email, DateTime.Now.ToString("yyyy-MM-dd"));
                 }

@@ -460,6 +460,8 @@ namespace Com.Ixrevio.Iluton
     * Module（类型） 变了 不管是否启用Ngen
     * 只有类型变了，才会导致 异常错误
     */
+    // Only types of this assembly (and lists of them) are bound: any other type throws, so the
+    // formatter never falls back to loading the type that the file names.
     internal sealed class SupportSerializationBinder : SerializationBinder
     {
         public override Type BindToType(string assemblyName, string typeName)
@@ -468,7 +470,7 @@ namespace Com.Ixrevio.Iluton
             if (i > 0 && typeName.StartsWith("System.Collections.Generic.List`1[["))
             {
                 typeName = typeName.Substring(0, i) + ", " + Assembly.GetExecutingAssembly().FullName + "]]";
-                return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName), true);
             }
             else
             {
@@ -477,7 +479,7 @@ namespace Com.Ixrevio.Iluton
                 {
                     assemblyName = Assembly.GetEntryAssembly().FullName;
                 }
-                return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                return Type.GetType(string.Format("{0}, {1}", typeName, assemblyName), true);
             }
         }
     }

@@ -109,24 +109,25 @@ namespace Com.Ixrevio.Iluton
             try
             {
                 RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-                Microsoft.Win32.RegistryKey hkml = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView);
-                Microsoft.Win32.RegistryKey ilutonKey = hkml.OpenSubKey("SOFTWARE\\ILUTon");
-
-                if (ilutonKey == null)
+                using (Microsoft.Win32.RegistryKey hkml = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, registryView))
+                using (Microsoft.Win32.RegistryKey ilutonKey = hkml.OpenSubKey("SOFTWARE\\ILUTon"))
                 {
+                    if (ilutonKey == null)
+                    {
+                        return false;
+                    }
+
+                    string uuid = ilutonKey.GetValue("{FBD53EF2-4958-45D4-9F98-C36FCEFC60D0}") as string;
+
+                    ilutonKey.Close();
+
+                    if (!string.IsNullOrEmpty(uuid))
+                    {
+                        return lockClient.Open(uuid);
+                    }
+
                     return false;
                 }
-
-                string uuid = ilutonKey.GetValue("{FBD53EF2-4958-45D4-9F98-C36FCEFC60D0}") as string;
-
-                ilutonKey.Close();
-
-                if (!string.IsNullOrEmpty(uuid))
-                {
-                    return lockClient.Open(uuid);
-                }
-
-                return false;
             }
             catch (Exception e)
             {
@@ -198,8 +199,6 @@ namespace Com.Ixrevio.Iluton
 
             try
             {
-                CommandLockParse.Clear();
-
                 Dictionary<IlutonLockControllerCommand, byte[]> tmpCommandLock = new Dictionary<IlutonLockControllerCommand, byte[]>();
                 foreach (var command in CommandLock.Keys)
                 {
@@ -213,7 +212,8 @@ namespace Com.Ixrevio.Iluton
 
                     tmpCommandLock.Add(command, data[temp]);
                 }
-                
+
+                CommandLockParse.Clear();
                 foreach (var command in tmpCommandLock.Keys)
                 {
                     CommandLock[command] = (byte[])tmpCommandLock[command].Clone();
@@ -252,6 +252,7 @@ namespace Com.Ixrevio.Iluton
         /// </summary>
         private void timerAddLicenceTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
+            justAddNewLicence = false;
             CheckStatusCardAction?.Invoke();
         }
 
@@ -303,16 +304,16 @@ namespace Com.Ixrevio.Iluton
                         }
 
                         TimeSpan elapsed = DateTime.Now.Subtract(FirstArrivedLockCommandTime);
-                        int elapsedSecond = elapsed.Seconds;
+                        int elapsedSecond = (int)elapsed.TotalSeconds;
 
-                        if ((DateTime.Now.Subtract(FirstArrivedLockCommandTime)).Seconds >= MAX_CMD_ARRIVED_SECONDS &&
+                        if ((DateTime.Now.Subtract(FirstArrivedLockCommandTime)).TotalSeconds >= MAX_CMD_ARRIVED_SECONDS &&
                             ArrivedLockCommandCount > 0)
                         {
                             ArrivedLockCommandCount = 0;
                             FirstArrivedLockCommandTime = DateTime.Now;
                         }
 
-                        int secondSubtract = DateTime.Now.Subtract(FirstArrivedLockCommandTime).Seconds;
+                        int secondSubtract = (int)DateTime.Now.Subtract(FirstArrivedLockCommandTime).TotalSeconds;
 
                         logger.Info(String.Format("CheckInputLockWorkStation: secondSubtract = {0}", secondSubtract));
 						logger.Info(String.Format("CheckInputLockWorkStation: MAX_CMD_ARRIVED_SECONDS = {0}", MAX_CMD_ARRIVED_SECONDS));

@@ -38,12 +38,18 @@ namespace Com.Ixrevio.Iluton
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Until a source is set the lines wait in the queue, and the timer keeps running.
             if (string.IsNullOrEmpty(SourceFile))
+            {
+                this.timer.Start();
                 return;
+            }
             String log;
 
             while (this.logQueue.TryDequeue(out log))
             {
+                // Every logger appends to the same file, one at a time.
+                mutex.WaitOne();
                 try
                 {
                     File.AppendAllText(SourceFile, log + Environment.NewLine);
@@ -55,6 +61,10 @@ namespace Com.Ixrevio.Iluton
                         eventLog.Source = "Application";
                         eventLog.WriteEntry("Error in IlutonLoggerConsole.WriteLog() : " + ex.ToString(), EventLogEntryType.Error);
                     }
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
                 }
             }
             this.timer.Start();

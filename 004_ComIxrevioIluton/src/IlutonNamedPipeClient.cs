@@ -141,6 +141,7 @@ namespace Com.Ixrevio.Iluton
             {
                 logger.Error(e.ToString());
                 Close();
+                return false;
             }
             return true;
         }

@@ -154,6 +154,7 @@ namespace Com.Ixrevio.Iluton
             {
                 logger.Error(e.ToString());
                 Close();
+                return false;
             }
             return true;
         }
@@ -267,7 +268,9 @@ namespace Com.Ixrevio.Iluton
             }
             else
             {
-                ConnectState = false;
+                // The client is gone: end and free this pipe, so the next Open can create the
+                // single instance again.
+                Close();
             }
         }
 

@@ -145,9 +145,6 @@ namespace Com.Ixrevio.Iluton
             }
             try
             {
-
-                this.CommandUnlockParse.Clear();
-
                 Dictionary<IlutonUnlockControllerCommand, byte[]> tem = new Dictionary<IlutonUnlockControllerCommand, byte[]>();
                 foreach (IlutonUnlockControllerCommand key in this.CommandUnlock.Keys)
                 {
@@ -160,6 +157,7 @@ namespace Com.Ixrevio.Iluton
                     tem.Add(key, data[einitcommand]);
                 }
 
+                this.CommandUnlockParse.Clear();
                 foreach (var einitcommand in tem.Keys)
                 {                   
                     this.CommandUnlock[einitcommand] = (byte[])tem[einitcommand].Clone();

@@ -39,8 +39,8 @@ namespace Com.Ixrevio.Iluton {
                 "Win32_SerialPort", 
                 "", 
                 new string[] { "PNPDeviceID", "DeviceID" });
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-            ManagementObjectCollection devices = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+            using ManagementObjectCollection devices = searcher.Get();
 
             // Keyed by PNPDeviceID so the PnP entity query can be joined back to a COM name; a
             // duplicate key throws and that port is skipped.
@@ -63,8 +63,9 @@ namespace Com.Ixrevio.Iluton {
                 "Win32_PnPEntity",
                 "Manufacturer = 'Silicon Labs' AND Service = 'silabser'",
                 new string[] { "HardwareID", "PNPDeviceID" });
-            ManagementObjectSearcher expectSearcher = new ManagementObjectSearcher(scope, expectQuery);
-            foreach (ManagementObject device in expectSearcher.Get()) {
+            using ManagementObjectSearcher expectSearcher = new ManagementObjectSearcher(scope, expectQuery);
+            using ManagementObjectCollection expectDevices = expectSearcher.Get();
+            foreach (ManagementObject device in expectDevices) {
                 try {
                     string[] hardwareIDs = device["HardwareID"] as string[];
                     string pnpDeviceID = device["PNPDeviceID"] as string;
@@ -104,6 +105,7 @@ namespace Com.Ixrevio.Iluton {
             if (watcherInstanceDeletion == null) return;
             watcherInstanceDeletion.EventArrived -= new EventArrivedEventHandler(WatcherInstanceDelete_EventArrived);
             watcherInstanceDeletion.Stop();
+            watcherInstanceDeletion.Dispose();
             watcherInstanceDeletion = null;
         }
 

@@ -139,7 +139,7 @@ namespace Com.Ixrevio.Iluton {
                     columns.AppendFormat(" " + column.DbType);
 
                     // All key columns are collected into one composite PRIMARY KEY clause; with
-                    // none, the clause is empty.
+                    // none, the table has no such clause.
                     if (column.IsPrimaryKey == true) {
                         // This column has separator then ", " begin with previous column
                         if (!string.IsNullOrEmpty(primaryKey.ToString())) primaryKey.Append(", ");
@@ -152,7 +152,7 @@ namespace Com.Ixrevio.Iluton {
                 // There is no IF NOT EXISTS, so calling this when the table already exists throws
                 // and returns false.
                 db.ExecuteQuery<string>(
-                    "CREATE TABLE " + tableName + "(" + columns.ToString() + ", PRIMARY KEY ( " + primaryKey.ToString() + "))"
+                    "CREATE TABLE " + tableName + "(" + columns.ToString() + (primaryKey.Length > 0 ? ", PRIMARY KEY ( " + primaryKey.ToString() + ")" : "") + ")"
                 );
                 db.SubmitChanges();
                 return true;
@@ -291,9 +291,9 @@ namespace Com.Ixrevio.Iluton {
             // If the command throws, the exception propagates, so the -1 is never returned.
             int count = -1;
             Execute(cmd => {
-                // Uses the class name, not the Table attribute name, and inserts the condition
-                // text unchanged into the SQL.
-                cmd.CommandText = "SELECT count(*) FROM " + typeof(TEntity).Name + " WHERE " + consider;
+                // Uses the Table attribute name, as Create does, and inserts the condition text
+                // unchanged into the SQL.
+                cmd.CommandText = "SELECT count(*) FROM " + TableName<TEntity>() + " WHERE " + consider;
                 count = Convert.ToInt32(cmd.ExecuteScalar());
             });
             // The nullable return type is never null here; the result is true only for a positive
@@ -305,15 +305,22 @@ namespace Com.Ixrevio.Iluton {
             long max = 0;
             Execute(cmd => {
                 if (string.IsNullOrWhiteSpace(condition)) {
-                    cmd.CommandText = "SELECT MAX(" + property + ") FROM " + typeof(TEntity).Name;
+                    cmd.CommandText = "SELECT MAX(" + property + ") FROM " + TableName<TEntity>();
                 } else {
-                    cmd.CommandText = "SELECT MAX(" + property + ") FROM " + typeof(TEntity).Name + " WHERE " + condition;
+                    cmd.CommandText = "SELECT MAX(" + property + ") FROM " + TableName<TEntity>() + " WHERE " + condition;
                 }
                 object temp = cmd.ExecuteScalar();
                 // MAX over no rows yields DBNull, so an empty table or no match returns 0.
                 if (temp != null && !Convert.IsDBNull(temp)) max = Convert.ToInt64(temp);
             });
             return max;
+        }
+
+        /// <summary>
+        /// The Table attribute's name, or the class name for a type without one.
+        /// </summary>
+        private static string TableName<TEntity>() {
+            return ((TableAttribute) typeof(TEntity).GetCustomAttributes(typeof(TableAttribute), true).FirstOrDefault())?.Name ?? typeof(TEntity).Name;
         }
     }
 }

@@ -156,7 +156,7 @@ namespace Com.Ixrevio.Iluton {
                 // There is no IF NOT EXISTS, so calling this when the table already exists throws
                 // and returns false.
                 db.ExecuteQuery<string>(
-                    "CREATE TABLE " + tableName + "(" + columns.ToString() + ", PRIMARY KEY ( " + primaryKey.ToString() + "))"
+                    "CREATE TABLE " + tableName + "(" + columns.ToString() + (primaryKey.Length > 0 ? ", PRIMARY KEY ( " + primaryKey.ToString() + ")" : "") + ")"
                 );
                 db.SubmitChanges();
                 return true;

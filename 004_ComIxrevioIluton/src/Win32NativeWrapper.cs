@@ -67,18 +67,25 @@ namespace Com.Ixrevio.Iluton
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
                 IntPtr lpCurrent = ppSessionInfo;
                 IntPtr lpNext = lpCurrent;
-                for (int i = 0; i < nCount; i++)
+                try
                 {
-                    var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(lpCurrent, typeof(WTS_SESSION_INFO));
-                    // Steps by the marshalled struct size. With a size of 24, the third record
-                    // starts at base + 48.
-                    lpCurrent = new IntPtr(lpNext.ToInt64() + dataSize);
-                    lpNext = lpCurrent;
-                    if (si.State == WTS_CONNECTSTATE_CLASS.WTSActive)
+                    for (int i = 0; i < nCount; i++)
                     {
-                        // Stops at the first active session, so later sessions are never examined.
-                        return (int)si.SessionID;
+                        var si = (WTS_SESSION_INFO)Marshal.PtrToStructure(lpCurrent, typeof(WTS_SESSION_INFO));
+                        // Steps by the marshalled struct size. With a size of 24, the third record
+                        // starts at base + 48.
+                        lpCurrent = new IntPtr(lpNext.ToInt64() + dataSize);
+                        lpNext = lpCurrent;
+                        if (si.State == WTS_CONNECTSTATE_CLASS.WTSActive)
+                        {
+                            // Stops at the first active session, so later sessions are never examined.
+                            return (int)si.SessionID;
+                        }
                     }
+                }
+                finally
+                {
+                    WTSFreeMemory(ppSessionInfo);
                 }
             }
 
@@ -197,7 +204,11 @@ namespace Com.Ixrevio.Iluton
             // strlen includes the terminating null, so one byte less is read. A length of 6 yields
             // 5 characters.
             if (WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, (uint)session, infoClass, out buff, out strlen))
-                return Marshal.PtrToStringAnsi(buff, (int)strlen - 1);
+            {
+                string value = Marshal.PtrToStringAnsi(buff, (int)strlen - 1);
+                WTSFreeMemory(buff);
+                return value;
+            }
 
             return null;
         }
@@ -263,6 +274,7 @@ namespace Com.Ixrevio.Iluton
             {
                 // For WTSConnectState the buffer holds the state as a 32-bit integer.
                 var connectState = (WTS_CONNECTSTATE_CLASS)Marshal.ReadInt32(buff);
+                WTSFreeMemory(buff);
                 return connectState;
             }
 

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Data.Linq.Mapping;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using Com.Ixrevio.Iluton;
+using Com.Ixrevio.Iluton.Data.Infrastructure;
+using Com.Ixrevio.Iluton.Data.Models;
+using Com.Ixrevio.Iluton.Data.Repositories;
+using Com.Ixrevio.Iluton.Data.Services;
 using Xunit;
 
 namespace Iluton.Tests
@@ -115,6 +122,62 @@ namespace Iluton.Tests
             Assert.Equal(9, db.Max<IlutonTag>("TagID"));
             Assert.True(db.Drop<IlutonTag>());
             Assert.False(db.IsCreated<IlutonTag>());
+        }
+
+        [Table(Name = "Cards")]
+        public class Card
+        {
+            [Column(Name = "Holder", DbType = "NVARCHAR(32)")]
+            public string Name { get; set; }
+
+            [Column(DbType = "INTEGER")]
+            public long Number { get; set; }
+        }
+
+        [Fact]
+        public void ControllerQueriesATableWithoutKeyByItsTableName()
+        {
+            var db = new SQLiteController(file);
+            Assert.True(db.Create<Card>());
+            db.Execute(cmd =>
+            {
+                cmd.CommandText = "INSERT INTO Cards (Holder, Number) VALUES (@holder, @number)";
+                cmd.Parameters.AddWithValue("@holder", "first");
+                cmd.Parameters.AddWithValue("@number", 9);
+                cmd.ExecuteNonQuery();
+            });
+            Assert.True(db.Any<Card>("Holder = 'first'"));
+            Assert.Equal(9, db.Max<Card>("Number"));
+        }
+    }
+
+    public class WorkDiaryServiceTests
+    {
+        // A store whose commit fails, as a full disk or a missing required field makes it.
+        private class FailingStore : IWorkDiaryRepository, IUnitOfWork
+        {
+            public void Commit() => throw new IOException("disk full");
+            public WorkDiaryModel Add(WorkDiaryModel entity) => entity;
+            public void Update(WorkDiaryModel entity) { }
+            public WorkDiaryModel Delete(WorkDiaryModel entity) => throw new NotSupportedException();
+            public WorkDiaryModel Delete(int id) => throw new NotSupportedException();
+            public void DeleteMulti(Expression<Func<WorkDiaryModel, bool>> where) => throw new NotSupportedException();
+            public WorkDiaryModel GetSingleById(int id) => throw new NotSupportedException();
+            public WorkDiaryModel GetSingleByCondition(Expression<Func<WorkDiaryModel, bool>> expression, string[] includes = null) => throw new NotSupportedException();
+            public IEnumerable<WorkDiaryModel> GetAll(string[] includes = null) => throw new NotSupportedException();
+            public IEnumerable<WorkDiaryModel> GetMulti(Expression<Func<WorkDiaryModel, bool>> predicate, string[] includes = null) => throw new NotSupportedException();
+            public IEnumerable<WorkDiaryModel> GetMultiPaging(Expression<Func<WorkDiaryModel, bool>> filter, out int total, int index = 0, int size = 50, string[] includes = null) => throw new NotSupportedException();
+            public int Count(Expression<Func<WorkDiaryModel, bool>> where) => throw new NotSupportedException();
+            public bool CheckContains(Expression<Func<WorkDiaryModel, bool>> predicate) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void AFailedSaveReachesTheCaller()
+        {
+            var store = new FailingStore();
+            var service = new WorkDiaryService(store, store);
+            Assert.Throws<IOException>(() => service.Add(new WorkDiaryModel()));
+            Assert.Throws<IOException>(() => service.Update(new WorkDiaryModel()));
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
 using Com.Ixrevio.Iluton;
 using Xunit;
 
@@ -125,8 +129,74 @@ namespace Iluton.Tests
         }
     }
 
+    public class LockControllerTests
+    {
+        [Fact]
+        public void AfterTheAddCardTimeoutAScanIsReportedAndNothingIsLocked()
+        {
+            var controller = new IlutonLockController();
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var commands = (Dictionary<IlutonLockControllerCommand, byte[]>)typeof(IlutonLockController).GetField("CommandLock", flags).GetValue(controller);
+            ((System.Timers.Timer)typeof(IlutonLockController).GetField("timerAddLicenceTimeout", flags).GetValue(controller)).Interval = 100;
+            Action<byte[][]> receive = datas => typeof(IlutonLockController).GetMethod("LockClient_DataReceived", flags).Invoke(controller, new object[] { datas });
+            var scans = new List<bool>();
+            int checks = 0;
+            controller.ScanResultReceived += (type, found) => scans.Add(found);
+            controller.CheckStatusCardAction += () => checks++;
+
+            receive(new[] { commands[IlutonLockControllerCommand.LockWorkStation] });
+            Thread.Sleep(500);
+            receive(new[] { commands[IlutonLockControllerCommand.ConnectPollPacket], new byte[] { 0x01 } });
+            Assert.Equal(1, checks);
+            Assert.Equal(new[] { true }, scans);
+        }
+    }
+
+    public class LoggerTests
+    {
+        [Fact]
+        public void LinesLoggedBeforeTheSourceIsSetReachTheFile()
+        {
+            IlutonLoggerFile.SetSource("");   // a folder, not a file: no source
+            var text = "before the source " + Guid.NewGuid();
+            IlutonLogger.GetLogger("LoggerTests").Info(text);
+            Thread.Sleep(700);
+
+            var name = "test-" + Guid.NewGuid().ToString("N") + ".log";
+            IlutonLoggerFile.SetSource(name);
+            IlutonLoggerFile.SetSource(name);   // Mono refuses the new file's ACL the first time
+            Thread.Sleep(1200);
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ILUTon", "Logs", DateTime.Now.ToString("yyyyMMdd"), name);
+            Assert.Contains(text, File.ReadAllText(file));
+            File.Delete(file);
+        }
+    }
+
     public class EncryptorTests
     {
+        [Serializable]
+        public class Probe
+        {
+            public static bool Made;
+
+            [OnDeserialized]
+            private void Deserialized(StreamingContext context) => Made = true;
+        }
+
+        [Fact]
+        public void LicenceFileReadsBackAndOtherTypesAreNotCreated()
+        {
+            var file = Path.GetTempFileName();
+            Encryptor.EncryptObjectToFile(new List<IlutonTagLicense> { new IlutonTagLicense { TagID = 7, Name = "card", StartDate = new DateTime(2026, 1, 1) } }, file);
+            var licence = Assert.Single(Encryptor.DecryptObjectFromFile<List<IlutonTagLicense>>(file));
+            Assert.Equal(new object[] { 7L, "card", new DateTime(2026, 1, 1) }, new object[] { licence.TagID, licence.Name, licence.StartDate });
+
+            Encryptor.EncryptObjectToFile(new Probe(), file);
+            Assert.Null(Encryptor.DecryptObjectFromFile<List<IlutonTagLicense>>(file));
+            Assert.False(Probe.Made);
+            File.Delete(file);
+        }
+
         [Fact]
         public void PipeBufferRoundTripsEscapedBytes()
         {

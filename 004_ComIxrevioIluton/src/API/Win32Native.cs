@@ -142,6 +142,9 @@ namespace Com.Ixrevio.Iluton.API
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern bool WTSQuerySessionInformation(IntPtr hServer, uint sessionId, WTS_INFO_CLASS wtsInfoClass, out IntPtr ppBuffer, out uint pBytesReturned);
 
+        [DllImport("wtsapi32.dll")]
+        public static extern void WTSFreeMemory(IntPtr pMemory);
+
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern int WTSQueryUserToken(uint sessionId, ref IntPtr phToken);
 

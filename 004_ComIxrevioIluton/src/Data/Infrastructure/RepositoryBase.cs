@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
 using Com.Ixrevio.Iluton;
@@ -258,9 +259,13 @@ namespace Com.Ixrevio.Iluton.Data.Infrastructure
                     _resetSet = predicate != null ? this.dataContext.Set<T>().Where(predicate).AsQueryable() : this.dataContext.Set<T>().AsQueryable();
                 }
 
-                _resetSet = skipCount == 0 ? _resetSet.Take(size) : _resetSet.Skip(skipCount).Take(size);
-                // total counts only the rows in the returned page, at most size, not every match.
+                // total counts every match, not only the rows of the returned page.
                 total = _resetSet.Count();
+                // LINQ to Entities skips only sorted input, so the rows are sorted by the entity's key.
+                var row = Expression.Parameter(typeof(T));
+                var byKey = Expression.Lambda(Expression.Property(row, ((IObjectContextAdapter)dataContext).ObjectContext.CreateObjectSet<T>().EntitySet.ElementType.KeyMembers.First().Name), row);
+                _resetSet = _resetSet.Provider.CreateQuery<T>(Expression.Call(typeof(Queryable), "OrderBy", new[] { typeof(T), byKey.Body.Type }, _resetSet.Expression, Expression.Quote(byKey)));
+                _resetSet = skipCount == 0 ? _resetSet.Take(size) : _resetSet.Skip(skipCount).Take(size);
                 return _resetSet.AsQueryable().ToList();
             }
             catch (Exception e)

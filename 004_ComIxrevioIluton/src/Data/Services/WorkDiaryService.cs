@@ -18,8 +18,8 @@ namespace Com.Ixrevio.Iluton.Data.Services
         }
 
         /// <summary>
-        /// Errors from adding or committing are logged and swallowed, so the caller is never told
-        /// the entry was not saved.
+        /// Errors from adding or committing are logged and thrown on, so the caller knows the
+        /// entry was not saved.
         /// </summary>
         public void Add(WorkDiaryModel model)
         {
@@ -31,6 +31,7 @@ namespace Com.Ixrevio.Iluton.Data.Services
             catch (Exception e)
             {
                 _logger.Error(e.ToString());
+                throw;
             }
         }
 
@@ -58,6 +59,7 @@ namespace Com.Ixrevio.Iluton.Data.Services
             catch (Exception e)
             {
                 _logger.Error(e.ToString());
+                throw;
             }
         }
     }
