@@ -119,12 +119,12 @@ namespace Com.Ixrevio.Iluton
             {
                 if (!ContainSubKey("", Iluton_Source))
                 {
-                    // Falls back to 5 when the root key is missing or the stored value cannot be
+                    // Falls back to 5 when the root key or the stored value is missing or cannot be
                     // read, which matches the default written by InitializeConfiguare.
                     return 5;
                 }
                 var lockTime = GetValue(Iluton_Source, LockTimeSetting);
-                return Convert.ToInt32(lockTime);
+                return lockTime == null ? 5 : Convert.ToInt32(lockTime);
             }
             catch (Exception e)
             {
@@ -366,7 +366,8 @@ namespace Com.Ixrevio.Iluton
             if (!ContainSubKey(IlutonUser_Source, sid) && !CreateSubKey(IlutonUser_Source, sid))
                 return false;
             string source = @"ILUTon\" + IlutonUser_Source_Name + @"\" + sid;
-            List<string> oldTags = GetListSub(source);
+            // The user's tags are the values named by a 16-digit tag id.
+            List<string> oldTags = GetListValues(source).Where(s => s.Length == 16).ToList();
             foreach (var oldTag in oldTags)
             {
                 DeleteValue(source, oldTag);
@@ -402,7 +403,8 @@ namespace Com.Ixrevio.Iluton
             if (!ContainSubKey(IlutonUser_Source, sid) && !CreateSubKey(IlutonUser_Source, sid))
                 return false;
             string source = @"ILUTon\" + IlutonUser_Source_Name + @"\" + sid;
-            List<string> oldTags = GetListSub(source);
+            // The user's tags are the values named by a 16-digit tag id.
+            List<string> oldTags = GetListValues(source).Where(s => s.Length == 16).ToList();
             foreach (var oldTag in oldTags)
             {
                 DeleteValue(source, oldTag);
@@ -464,8 +466,9 @@ namespace Com.Ixrevio.Iluton
         {
             if (string.IsNullOrEmpty(sid) )
                 return false;
+            // The setter ignores empty values, so the stored selection is cleared here.
             if (sid.Equals(SIDSelected))
-                 SIDSelected = "";
+                 SetValue(IlutonUser_Source, SIDSelectedKey, "", RegistryValueKind.String);
             if(!ContainSubKey(IlutonUser_Source, sid ))
                 return false;
             // Removes the user's whole subtree, including its password, tag list and state. The
@@ -618,7 +621,7 @@ namespace Com.Ixrevio.Iluton
                     logger.Error("Failed to open source = " + source);
                     return false;
                 }
-                rKey.CreateSubKey(key);
+                rKey.CreateSubKey(key)?.Close();
                 rKey.Close();
                 return true;
             }

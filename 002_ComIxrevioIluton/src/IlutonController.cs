@@ -409,7 +409,7 @@ namespace Com.Ixrevio.Iluton
                             logger.Error("SetWindowUser wrong format");
                             break;
                         }
-                        var credential = Encryptor.EncodingByteArrayToString(datas[1]).Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+                        var credential = Encryptor.EncodingByteArrayToString(datas[1]).Split(new[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
                         if (credential != null && credential.Length == 2 && RegexContanst.SID.IsMatch(credential[0]))
                         {
                             IlutonConfiguare.SetPasswordUser(credential[0], credential[1]);
@@ -670,7 +670,7 @@ namespace Com.Ixrevio.Iluton
                         break;
                     case IlutonLockControllerCommand.GetPassword:
                         GetPasswordString();
-                        LockServerSend(IlutonLockControllerCommand.GetPassword, Encoding.ASCII.GetBytes(CurrentPassword));
+                        LockServerSend(IlutonLockControllerCommand.GetPassword, Encryptor.EncodingStringToByteArray(CurrentPassword));
                         break;
                     default:
                         logger.Warn(String.Format("Undefine command {0}", command));
@@ -751,24 +751,35 @@ namespace Com.Ixrevio.Iluton
 
         }
 
+        // The record timer and the receiver's packets move the same packet id, one at a time.
+        private readonly object recordLock = new object();
+
         private void TimerRecord_Elapsed(object sender, ElapsedEventArgs e)
         {
-            checkingIlutonTag.PacketID++;
-            AddRecord(checkingIlutonTag.PacketID, double.NaN);
-            timerRecord.Start();
+            // No tag is checked until UpdateConfiguareTag sets one (and starts the timer again).
+            if (checkingIlutonTag == null) return;
+            lock (recordLock)
+            {
+                checkingIlutonTag.PacketID++;
+                AddRecord(checkingIlutonTag.PacketID, double.NaN);
+                timerRecord.Start();
+            }
         }
 
         private void ReceiverController_TagPacketReceived(IlutonTagPacket packet, int rssi)
         {
-            timerRecord.Stop();
-            if (CheckValidTagPacket(packet))
+            lock (recordLock)
             {
-              
-                checkingIlutonTag.PacketID = packet.PacketID;
-                checkingIlutonTag.BatteryConvert = packet.BatteryConvert;
-                AddRecord(packet.PacketID, rssi, packet.BatteryConvert * 3.6 / 1023d);
+                timerRecord.Stop();
+                if (CheckValidTagPacket(packet))
+                {
+
+                    checkingIlutonTag.PacketID = packet.PacketID;
+                    checkingIlutonTag.BatteryConvert = packet.BatteryConvert;
+                    AddRecord(packet.PacketID, rssi, packet.BatteryConvert * 3.6 / 1023d);
+                }
+                timerRecord.Start();
             }
-            timerRecord.Start();
         }
 
         private bool CheckValidTagPacket(IlutonTagPacket packet)
@@ -968,8 +979,7 @@ namespace Com.Ixrevio.Iluton
         private void GetPasswordString()
         {
             var password = IlutonConfiguare.GetPassword(sidUnlock);
-            if (password != null && password.Length != 0)
-                CurrentPassword = Encryptor.DecryptStringFromBytes_Aes(password);
+            CurrentPassword = password != null && password.Length != 0 ? Encryptor.DecryptStringFromBytes_Aes(password) : "";
         }
 
     }

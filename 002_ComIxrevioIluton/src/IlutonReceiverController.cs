@@ -108,34 +108,34 @@ namespace Com.Ixrevio.Iluton
                 // get DeviceReady
                 case IlutonReceiverCommand.DeviceReady:
                     if (!DeviceReady_Handler(packet.Data)) IsWorking = false;
-                    WaitingEvent[IlutonReceiverCommand.DeviceReady].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DeviceReady].Set();
                     break;
 
                 // get DeviceBaseAddress0Ready
                 case IlutonReceiverCommand.DeviceBaseAddress0Ready:
                     if (!DeviceBaseAddress0Ready_handler(packet.Data)) IsWorking = false;
-                    WaitingEvent[IlutonReceiverCommand.DeviceBaseAddress0Ready].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DeviceBaseAddress0Ready].Set();
                     break;
 
                 // get DevicePrefixAddress0Ready
                 case IlutonReceiverCommand.DevicePrefixAddress0Ready:
                     if (!DevicePrefixAddress0Ready_Handler(packet.Data)) IsWorking = false;
-                    WaitingEvent[IlutonReceiverCommand.DevicePrefixAddress0Ready].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DevicePrefixAddress0Ready].Set();
                     break;
 
                 case IlutonReceiverCommand.DeviceRxAddressReady:
                     if (!DeviceRxAddressReady_Handler(packet.Data)) IsWorking = false;
-                    WaitingEvent[IlutonReceiverCommand.DeviceRxAddressReady].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DeviceRxAddressReady].Set();
                     break;
 
                 case IlutonReceiverCommand.DeviceFrequencyReady:
                     if (!DeviceFrequencyReady_Handler(packet.Data)) IsWorking = false; 
-                    WaitingEvent[IlutonReceiverCommand.DeviceFrequencyReady].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DeviceFrequencyReady].Set();
                     break;
 
                 case IlutonReceiverCommand.DeviceDataRateReady:
                     if (!DeviceDataRateReady_Handler(packet.Data)) IsWorking = false;
-                    WaitingEvent[IlutonReceiverCommand.DeviceDataRateReady].Set();
+                    else WaitingEvent[IlutonReceiverCommand.DeviceDataRateReady].Set();
                     break;
 
                 case IlutonReceiverCommand.DeviceRxReady:

@@ -113,6 +113,13 @@ namespace Iluton.Tests
             Assert.True(new IlutonLockController().RequestGetPassword(Sid, out string password));
             Assert.Equal("secret", password);
 
+            // Saving a shorter list unpairs the cards left out; the password stays.
+            Assert.True(IlutonConfiguare.SetIlutonTagConfiguare(Sid, new List<IlutonTagLicense> { Tag(0x5678, "second") }, 1));
+            Assert.Equal(new long[] { 0x5678 }, IlutonConfiguare.GetIlutonTagConfiguare(Sid).Select(t => t.TagID));
+            Assert.True(IlutonConfiguare.SetIlutonTagConfiguare(Sid, new List<IlutonTagLicense> { Tag(0x1234, "first") }));
+            Assert.Equal(new long[] { 0x1234 }, IlutonConfiguare.GetIlutonTagConfiguare(Sid).Select(t => t.TagID));
+            Assert.Equal("secret", Encryptor.DecryptStringFromBytes_Aes(IlutonConfiguare.GetPassword(Sid)));
+
             Assert.True(IlutonConfiguare.DeleteUserConfiguare(Sid));
             Assert.Null(IlutonConfiguare.GetPassword(Sid));
             Assert.Equal(0, IlutonConfiguare.GetTagIDSelected(Sid));
