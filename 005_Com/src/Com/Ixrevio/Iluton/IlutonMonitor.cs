@@ -85,7 +85,8 @@ namespace Com.Ixrevio.Iluton
             {
                 // Matched by exact, case-sensitive service name. If the service is not installed,
                 // the restart is skipped, but the console check still runs.
-                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals("Iluton Controller Service"));
+                var services = ServiceController.GetServices();
+                var service = services.FirstOrDefault(s => s.ServiceName.Equals("Iluton Controller Service"));
                 if (service != null && service.Status == ServiceControllerStatus.Stopped)
                 {
                     logger.Info($"Iluton Controller Service Status = {service.Status}");
@@ -95,6 +96,7 @@ namespace Com.Ixrevio.Iluton
                     service.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 5));
                     logger.Info($"Iluton Controller Service Status = {service.Status}");
                 }
+                foreach (var s in services) s.Dispose();
 
                 var sessionActive = Win32NativeWrapper.GetSessionActive();
                 // A value of zero or less is treated as "no active session", and no console is
@@ -105,6 +107,7 @@ namespace Com.Ixrevio.Iluton
                     // Only a console in the active session counts. A copy left running in another
                     // user's session does not stop a new launch here.
                     var isOldProcess = oldProcessesList.Any(p => p.SessionId == sessionActive);
+                    foreach (var p in oldProcessesList) p.Dispose();
                     if (!isOldProcess)
                     {
                         Win32NativeWrapper.StartProcessWithSessionId(sessionActive, IlutonConsolePath);
@@ -164,12 +167,14 @@ namespace Com.Ixrevio.Iluton
             try
             {
                 logger.Info("Start Monitor Service");
-                var service = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals("Iluton Controller Service"));
+                var services = ServiceController.GetServices();
+                var service = services.FirstOrDefault(s => s.ServiceName.Equals("Iluton Controller Service"));
                 if (service != null && service.Status == ServiceControllerStatus.Stopped)
                 {
                     service.Start();
                     service.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 5));
                 }
+                foreach (var s in services) s.Dispose();
             }
             catch (Exception e)
             {

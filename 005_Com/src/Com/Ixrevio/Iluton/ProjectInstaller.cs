@@ -118,7 +118,11 @@ namespace Com.Ixrevio.Iluton
                     process.StartInfo = new ProcessStartInfo();
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    process.StartInfo.FileName = Environment.GetFolderPath(Environment.SpecialFolder.System) + "\\pnputil.exe";
+                    // A 32-bit installer on 64-bit Windows is redirected from System32 to SysWOW64,
+                    // which has no pnputil; Sysnative reaches the real System32 from there.
+                    process.StartInfo.FileName = (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess
+                        ? Environment.GetFolderPath(Environment.SpecialFolder.Windows) + "\\Sysnative"
+                        : Environment.GetFolderPath(Environment.SpecialFolder.System)) + "\\pnputil.exe";
                     // Installs the driver INF shipped in the app's "driver" subfolder. The exit
                     // code is not checked.
                     process.StartInfo.Arguments = " -i -a \"" + this.appFolder + @"driver\slabvcp.inf""";
