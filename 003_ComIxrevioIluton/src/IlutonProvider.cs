@@ -312,9 +312,10 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                                 }
                                 else
                                 {
-                                    if (HRESULT.Succeeded(HRESULT.HRESULT_FROM_WIN32((int)CredentialHelpers.GetLastError())))
+                                    if (!HRESULT.Succeeded(HRESULT.HRESULT_FROM_WIN32((int)CredentialHelpers.GetLastError())))
                                     {
                                         Marshal.FreeCoTaskMem(pcpcs.rgbSerialization);
+                                        pcpcs.rgbSerialization = IntPtr.Zero;
                                     }
                                 }
                             }else
@@ -333,6 +334,11 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                     int hr = unchecked((int)0x8000FFFF);
                     logger.Error(string.Format("ex = {0}",ex));
                     return hr;
+                }
+                finally
+                {
+                    // Only a returned credential gets a ReportResult, which ends the busy state.
+                    IsBusy = pcpgsr == _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                 }
             }
 
@@ -459,6 +465,7 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                     {
                         listTag.Clear();
                         listTag.Add(0, "-- Unselected --");
+                        indexSelected = 0;
                         foreach (KeyValuePair<ulong, string> tag in tags)
                         {
                             listTag.Add(tag.Key, tag.Value);
@@ -476,8 +483,12 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
         {
             logger.Info("");
 
-            if (unlockController == null)
+            // The controller serves only the scenarios this provider supports.
+            if (unlockController == null && (cpus == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON || cpus == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION))
             {
+                // UnAdvise stops the power events; a new controller gets them again.
+                Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+                Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
                 unlockController = new IlutonUnlockController();
                 unlockController.UnlockSignalReceived += UnlockController_UnlockSignalReceived;
                 unlockController.ConnectionChanged += UnlockController_ConnectionChanged;
@@ -519,6 +530,7 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
         public int UnAdvise()
         {
             logger.Info("");
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
             if (unlockController != null)
             {
                 unlockController.Release();
@@ -545,7 +557,8 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
             logger.Info("");
             if (dwIndex < IlutonCredential.CredProvFieldDescriptors.Count)
             {
-                IntPtr wow = Marshal.AllocHGlobal(Marshal.SizeOf(IlutonCredential.CredProvFieldDescriptors[dwIndex]));
+                // LogonUI frees the descriptor with CoTaskMemFree.
+                IntPtr wow = Marshal.AllocCoTaskMem(Marshal.SizeOf(IlutonCredential.CredProvFieldDescriptors[dwIndex]));
                 Marshal.StructureToPtr(IlutonCredential.CredProvFieldDescriptors[dwIndex], wow, fDeleteOld: false);
                 Marshal.StructureToPtr(wow, ppcpfd, fDeleteOld: false);
                 return 0;
@@ -724,7 +737,8 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
 
                         return;
                     }
-                    IlutonCredentials = new List<IlutonCredential>();
+                    // Filled aside and then handed over whole, as LogonUI may be reading the list.
+                    var credentials = new List<IlutonCredential>();
                     foreach (var credential in IlutonCredentialsFromUserArray)
                     {
                         if (!ilutonUserConfiguration.ContainsKey(credential.SID)) { continue; }
@@ -737,8 +751,9 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                             credential.SetIlutonTag(ilutonUserConfiguration[credential.SID]);
                         }
 
-                        IlutonCredentials.Add(credential);
+                        credentials.Add(credential);
                     }
+                    IlutonCredentials = credentials;
 
                     if (_pcpe != null)
                     {

@@ -71,6 +71,8 @@ namespace Iluton.Tests
         {
             var provider = new IlutonProvider();
             Assert.Equal(expected, provider.SetUsageScenario(scenario, 0));
+            // Only the scenarios served open the unlock controller.
+            Assert.Equal(expected == HRESULT._S_OK, typeof(IlutonProvider).GetField("unlockController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider) != null);
             Assert.Equal(expected == HRESULT._S_OK ? HRESULT._S_OK : HRESULT._E_INVALIDARG, provider.SetUserArray(new Users()));
             provider.UnAdvise();
         }
@@ -160,6 +162,8 @@ namespace Iluton.Tests
             Assert.Equal(_CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED, response);
             Assert.Equal(IntPtr.Zero, serialization.rgbSerialization);
             Assert.Equal(0u, serialization.cbSerialization);
+            // Nothing was submitted, so no ReportResult follows: the credential is free for the next unlock.
+            Assert.False((bool)credential.GetType().GetProperty("IsBusy").GetValue(credential));
             provider.UnAdvise();
         }
     }
