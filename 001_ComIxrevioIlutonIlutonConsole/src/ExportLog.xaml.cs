@@ -54,11 +54,11 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             // name is the current time to the minute plus ".zip".
             if(Properties.Settings.Default.FolderSystemLog!="")
             {
-                FileName = String.Format("{0}\\{1:yyyyMMddhhmm}.zip", Properties.Settings.Default.FolderSystemLog, DateTime.Now);
+                FileName = String.Format("{0}\\{1:yyyyMMddHHmm}.zip", Properties.Settings.Default.FolderSystemLog, DateTime.Now);
             }   
             else
             {
-                FileName = String.Format("{0}\\{1:yyyyMMddhhmm}.zip", Environment.GetFolderPath(Environment.SpecialFolder.Personal), DateTime.Now);
+                FileName = String.Format("{0}\\{1:yyyyMMddHHmm}.zip", Environment.GetFolderPath(Environment.SpecialFolder.Personal), DateTime.Now);
             }
                      
             // The TextBoxes bind to FileName and Description on this window; dataContext only

@@ -68,14 +68,16 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
         }
 
         /// <summary>
-        /// Runs on the UI thread. The grid is enabled again before the result text is shown.
+        /// Runs on the UI thread. The grid is enabled again before the result text is shown; a
+        /// failed export shows its error, and with no handler there is no result to show.
         /// </summary>
         private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             IsEnableControl = true;
             OnPropertyChanged(nameof(IsEnableControl));
 
-            MessageBox.Show(e.Result.ToString());
+            if (e.Error != null) MessageBox.Show(e.Error.Message);
+            else if (e.Result != null) MessageBox.Show(e.Result.ToString());
         }
 
         private void Worker_DoWork(object sender, DoWorkEventArgs e)

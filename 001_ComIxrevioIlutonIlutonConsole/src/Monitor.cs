@@ -764,7 +764,11 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                     }
                     else
                     {
-                        MessageBox.Show("Can not connect to service! Please reset your computer! Help?", "Error service", MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
+                        result = MessageBox.Show("Can not connect to service! Please reset your computer! Help?", "Error service", MessageBoxButtons.OKCancel, MessageBoxIcon.Error);
+                        if (result == DialogResult.OK)
+                        {
+                            OpenFileSuport(ScanAllElementsState.ERROR_START_SERVICE, "CheckService.pdf");
+                        }
                     }
                     break;
                 case ScanAllElementsState.ERROR_SERIAL_DRIVER:
@@ -957,8 +961,8 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             var scope = new ManagementScope(@"\\" + Environment.MachineName + @"\root\CIMV2");
 
             var portQuery = new SelectQuery("Win32_SerialPort", "", new[] { "PNPDeviceID", "DeviceID" });
-            var portSearcher = new ManagementObjectSearcher(scope, portQuery);
-            var portCollection = portSearcher.Get();
+            using var portSearcher = new ManagementObjectSearcher(scope, portQuery);
+            using var portCollection = portSearcher.Get();
             foreach (ManagementObject port in portCollection)
             {
                 try
@@ -977,8 +981,9 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
 
             // Only Silicon Labs devices using the silabser service are considered.
             var pnpQuery = new SelectQuery("Win32_PnPEntity", @"Manufacturer = 'Silicon Labs' AND Service = 'silabser'", new[] {"HardwareID", "PNPDeviceID"});
-            var pnpSearcher = new ManagementObjectSearcher(scope, pnpQuery);
-            foreach (ManagementObject hit in pnpSearcher.Get())
+            using var pnpSearcher = new ManagementObjectSearcher(scope, pnpQuery);
+            using var pnpCollection = pnpSearcher.Get();
+            foreach (ManagementObject hit in pnpCollection)
             {
                 try
                 {

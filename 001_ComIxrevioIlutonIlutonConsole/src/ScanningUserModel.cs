@@ -925,11 +925,12 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
 
             // The searchers sit outside the per-item try blocks. A WMI failure here propagates to
             // the tick handler, which logs it.
-            var searcher = new ManagementObjectSearcher(scope, new SelectQuery("Win32_SerialPort", string.Empty,
+            using var searcher = new ManagementObjectSearcher(scope, new SelectQuery("Win32_SerialPort", string.Empty,
                 new[] { "PNPDeviceID", "DeviceID" }));
+            using var ports = searcher.Get();
 
 
-            foreach (ManagementObject item in searcher.Get())
+            foreach (ManagementObject item in ports)
             {
                 try
                 {
@@ -946,12 +947,13 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 }
             }
 
-            var usbHardwareSearcher = new ManagementObjectSearcher(scope,
+            using var usbHardwareSearcher = new ManagementObjectSearcher(scope,
                 new SelectQuery("Win32_PnPEntity", "Manufacturer = 'Silicon Labs' AND Service = 'silabser'",
                     new[] { "HardwareID", "PNPDeviceID" }));
+            using var devices = usbHardwareSearcher.Get();
 
             //Look for a specific ports
-            foreach (ManagementObject item in usbHardwareSearcher.Get())
+            foreach (ManagementObject item in devices)
             {
                 try
                 {

@@ -14,6 +14,7 @@ using Microsoft.Win32;
 using Ionic.Zip;
 
 using System.Threading;
+using System.Threading.Tasks;
 using Com.Ixrevio.Iluton.IlutonConsole.Utility;
 using Ilutonconsole;
 using System.Diagnostics;
@@ -779,14 +780,14 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                     }
                     if (Process.GetCurrentProcess().SessionId == Win32NativeWrapper.GetSessionActive())
                     {
-                        // Each failed Open sleeps 500 ms and re-enters this handler. Retries
-                        // continue until Open succeeds, the service stops running, or this session
-                        // is no longer the active one.
+                        // Each failed Open runs this handler again 500 ms later, on a pool thread, so
+                        // the retries neither block this thread nor nest. Retries continue until
+                        // Open succeeds, the service stops running, or this session is no longer
+                        // the active one.
                         bool tmpConnect = lockController.Open();
                         if (!tmpConnect)
                         {
-                            Thread.Sleep(500);
-                            LockController_ConectionChanged(false);
+                            Task.Delay(500).ContinueWith(t => LockController_ConectionChanged(false));
                         }
                     }
 
@@ -825,12 +826,14 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                             {
                                 logger.Error("Failed to GetTagIDMain " + sid);
                                 lockController.Close();
+                                continue;
                             }
                             IlutonTagLicense l;
                             if (!lockController.GetIlutonTag(id, out l))
                             {
                                 logger.Error($"Failed to GetIlutonTag {id:X16}");
                                 lockController.Close();
+                                continue;
                             }
                             IlutonUsers.Add(new IlutonUser(l, sid));
                             // The tooltip shows the tag name for the entry that matches this
@@ -1028,6 +1031,10 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 List<string> sids;
                 if (!lockController.GetListSIDConfig(out sids))
                 {
+                    MessageBox.Show("Failed to get configured users");
+                    DisableMainWindowVisibility = Visibility.Collapsed;
+                    OnPropertyChanged("DisableMainWindowVisibility");
+                    return;
                 }
                 IlutonUser user = new IlutonUser(license[0], null);
 
@@ -1091,12 +1098,16 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 if (!lockController.GetIlutonTagConfiguare(SelectedIlutonUser.SID, out license))
                 {
                     MessageBox.Show("Failed to Get Iluton tag configure");
+                    DisableMainWindowVisibility = Visibility.Collapsed;
+                    OnPropertyChanged("DisableMainWindowVisibility");
                     return;
                 }
                 bool autoLogin;
                 if (!lockController.GetAutoLoginState(SelectedIlutonUser.SID, out autoLogin))
                 {
                     MessageBox.Show("Failed to Get Iluton Login State");
+                    DisableMainWindowVisibility = Visibility.Collapsed;
+                    OnPropertyChanged("DisableMainWindowVisibility");
                     return;
                 }
                 

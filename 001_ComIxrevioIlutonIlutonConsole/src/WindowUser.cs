@@ -17,10 +17,10 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             {
                 if (RegexContanst.SID.IsMatch(value))
                 {
-                    // The SID is stored before translation. If the account cannot be resolved, the
-                    // new SID stays while LogonName keeps its earlier value.
+                    // The account is translated before the SID is stored. If it cannot be resolved,
+                    // both keep their earlier values.
+                    LogonName = new SecurityIdentifier(value).Translate(typeof(NTAccount)).Value;
                     sid = value;
-                    LogonName = new SecurityIdentifier(SID).Translate(typeof(NTAccount)).Value;
                 }
                 else
                 {

@@ -15,8 +15,8 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
         private static object objlock = new object();
 
         /// <summary>
-        /// Only one window exists at a time. Every call replaces the static model, but an existing
-        /// window keeps the DataContext it was built with.
+        /// Only one window exists at a time. Every call replaces the static model, and an existing
+        /// window is bound to the new one.
         /// </summary>
         public static wdMessageBox GetInstace(Parameters param)
         {
@@ -26,6 +26,11 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 if (instance == null)
                 {
                     instance = new wdMessageBox();
+                }
+                else
+                {
+                    model.ExitEvent += instance.ExitEventHandle;
+                    instance.DataContext = model;
                 }
                 return instance;
             }
