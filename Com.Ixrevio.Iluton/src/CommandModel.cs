@@ -12,8 +12,8 @@ namespace Com.Ixrevio.Iluton
         /// <summary>
         /// Only one of the two actions is set, depending on which constructor ran.
         /// </summary>
-        private Action<object> _action1;
-        private Action _action2;
+        private Action<object> _actionWithParameter;
+        private Action _action;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="CommandModel"/> class.
@@ -21,7 +21,7 @@ namespace Com.Ixrevio.Iluton
         /// <param name="action">The action.</param>
         public CommandModel(Action<object> action)
         {
-            _action1 = action;
+            _actionWithParameter = action;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Com.Ixrevio.Iluton
         /// <param name="action">The action.</param>
         public CommandModel(Action action)
         {
-            _action2 = action;
+            _action = action;
         }
         /// <summary>
         /// Occurs when [can execute changed].
@@ -56,8 +56,8 @@ namespace Com.Ixrevio.Iluton
         public void Execute(object parameter)
         {
             // The parameterless form ignores the command parameter.
-            if (_action1 !=null) _action1.Invoke(parameter  );
-            if (_action2 != null) _action2.Invoke();
+            if (_actionWithParameter != null) _actionWithParameter.Invoke(parameter);
+            if (_action != null) _action.Invoke();
         }
     }
 }

@@ -340,7 +340,7 @@ namespace Com.Ixrevio.Iluton
                                 result.Clear();
                                 return result.ToArray();
                             }
-                            break; ;
+                            break;
                         case 0xfe:
                             if (!begin)
                             {

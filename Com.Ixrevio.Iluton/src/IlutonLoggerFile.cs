@@ -104,10 +104,7 @@ namespace Com.Ixrevio.Iluton
                 CreateFolder(folderLogs);
                 CreateFolder(folderDate);
 
-                if (File.Exists(SourceFile))
-                {
-                }
-                else
+                if (!File.Exists(SourceFile))
                 {
                     File.Create(SourceFile).Close();
                     FileInfo fileInfo = new FileInfo(SourceFile);

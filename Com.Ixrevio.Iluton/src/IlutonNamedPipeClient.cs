@@ -264,10 +264,10 @@ namespace Com.Ixrevio.Iluton
                 };
 
                 rsaWrite.ImportParameters(para);
-                writeEncryptSize = (int)(rsaWrite.KeySize - 384) / 8;
+                writeEncryptSize = (rsaWrite.KeySize - 384) / 8;
 
                 rsaRead = new RSACryptoServiceProvider(1024);
-                readDecryptSize = (int)(rsaRead.KeySize / 8);
+                readDecryptSize = rsaRead.KeySize / 8;
 
                 byte[] sendPubKey = WriteEncrypt(
                     rsaRead.ExportParameters(false).Modulus

@@ -170,7 +170,7 @@ namespace Com.Ixrevio.Iluton
                 namedPipeServer.EndWaitForConnection(result);
 
                 rsaRead = new RSACryptoServiceProvider(1024);
-                readDecryptSize = (int)(rsaRead.KeySize / 8);
+                readDecryptSize = rsaRead.KeySize / 8;
 
                 byte[] sendPubKey = Encryptor.EncodeBufferNamedPipe(
                     rsaRead.ExportParameters(false).Modulus
@@ -291,7 +291,7 @@ namespace Com.Ixrevio.Iluton
             };
 
             rsaWrite.ImportParameters(para);
-            writeEncryptSize = (int)(rsaWrite.KeySize - 384) / 8;
+            writeEncryptSize = (rsaWrite.KeySize - 384) / 8;
 
             byte[] sendData = WriteEncrypt(Encryptor.ObjectToByteArray(this.SyncConnectData));
             namedPipeServer.BeginWrite(sendData, 0, sendData.Length, EndWriteCallBack, 1);

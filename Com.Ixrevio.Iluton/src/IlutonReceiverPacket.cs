@@ -16,7 +16,7 @@ namespace Com.Ixrevio.Iluton {
 
             // Command is big-endian, but PID below uses host byte order; bytes 01 02 give command
             // 258.
-            UInt16 cmd = (UInt16)((UInt16)packet[0] * 256 + (UInt16)packet[1]);
+            UInt16 cmd = (UInt16)(packet[0] * 256 + packet[1]);
             // Unknown command codes throw instead of producing an undefined enum value.
             if (!Enum.IsDefined(typeof(IlutonReceiverCommand), cmd))
                 throw new ArgumentException("Command not define");
@@ -24,7 +24,7 @@ namespace Com.Ixrevio.Iluton {
             this.CommandType = (IlutonReceiverCommand)cmd;
             this.PID = BitConverter.ToUInt16(packet, 2);
             this.Data = new byte[packet.Length - PACKET_LENGTH_MIN];
-            Array.Copy(packet, 4, this.Data, 0, this.Data.Length);
+            Array.Copy(packet, PACKET_LENGTH_MIN, this.Data, 0, this.Data.Length);
         }
 
         /// <summary>

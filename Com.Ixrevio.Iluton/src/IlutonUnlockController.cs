@@ -145,23 +145,23 @@ namespace Com.Ixrevio.Iluton
             }
             try
             {
-                Dictionary<IlutonUnlockControllerCommand, byte[]> tem = new Dictionary<IlutonUnlockControllerCommand, byte[]>();
+                Dictionary<IlutonUnlockControllerCommand, byte[]> receivedCommands = new Dictionary<IlutonUnlockControllerCommand, byte[]>();
                 foreach (IlutonUnlockControllerCommand key in this.CommandUnlock.Keys)
                 {
-                    var einitcommand = (int)key;
-                    if (!data.ContainsKey(einitcommand))
+                    var id = (int)key;
+                    if (!data.ContainsKey(id))
                     {
                         logger.Error($"SyncConnectData dose not contain {key}");
                         return false;
                     }
-                    tem.Add(key, data[einitcommand]);
+                    receivedCommands.Add(key, data[id]);
                 }
 
                 this.CommandUnlockParse.Clear();
-                foreach (var einitcommand in tem.Keys)
-                {                   
-                    this.CommandUnlock[einitcommand] = (byte[])tem[einitcommand].Clone();
-                    this.CommandUnlockParse.Add(BitConverter.ToString(CommandUnlock[einitcommand]), einitcommand);
+                foreach (var command in receivedCommands.Keys)
+                {
+                    this.CommandUnlock[command] = (byte[])receivedCommands[command].Clone();
+                    this.CommandUnlockParse.Add(BitConverter.ToString(CommandUnlock[command]), command);
 
                 }
 
@@ -315,8 +315,8 @@ namespace Com.Ixrevio.Iluton
             if (!this.WaittingEventTagIDSelected.ContainsKey(sid))
                 this.WaittingEventTagIDSelected.Add(sid, new WaitHandleData<UInt64>());
 
-            return this.UnlockClientSend(IlutonUnlockControllerCommand.GetTagIDSelected, 
-                new byte[][] { Encryptor.EncodingStringToByteArray(sid) })
+            return this.UnlockClientSend(IlutonUnlockControllerCommand.GetTagIDSelected,
+                Encryptor.EncodingStringToByteArray(sid))
                 && this.WaittingEventTagIDSelected[sid].WaitOne(TimeOutWait, out id);
         }
 
@@ -359,19 +359,19 @@ namespace Com.Ixrevio.Iluton
         public bool ReportWrongPassword(string sid)
         {
             return this.UnlockClientSend(IlutonUnlockControllerCommand.UnlockFailed,
-                new byte[][] { Encryptor.EncodingStringToByteArray(sid) });
+                Encryptor.EncodingStringToByteArray(sid));
         }
 
         public bool ReportUnlockSuccess(string sid)
         {
             return this.UnlockClientSend(IlutonUnlockControllerCommand.UnlockSuccessfully,
-                new byte[][] { Encryptor.EncodingStringToByteArray(sid) });
+                Encryptor.EncodingStringToByteArray(sid));
         }
 
         public bool UpdatePassword(string sid, string password)
         {
             return this.UnlockClientSend(IlutonUnlockControllerCommand.SetWindowUser,
-                new byte[][] { Encryptor.EncodingStringToByteArray(sid + ":" + password) });
+                Encryptor.EncodingStringToByteArray(sid + ":" + password));
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Com.Ixrevio.Iluton {
             // So we cannot map directly
             SelectQuery expectQuery = new SelectQuery(
                 "Win32_PnPEntity",
-                "Manufacturer = 'Silicon Labs' AND Service = 'silabser'",
+                PnPEntityCondition + " AND Service = 'silabser'",
                 new string[] { "HardwareID", "PNPDeviceID" });
             using ManagementObjectSearcher expectSearcher = new ManagementObjectSearcher(scope, expectQuery);
             using ManagementObjectCollection expectDevices = expectSearcher.Get();

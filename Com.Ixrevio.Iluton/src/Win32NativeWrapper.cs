@@ -224,8 +224,7 @@ namespace Com.Ixrevio.Iluton
             {
                 return "";
             }
-            var result = GetStringSession(session, WTS_INFO_CLASS.WTSDomainName) + "\\" + GetStringSession(session, WTS_INFO_CLASS.WTSUserName);
-            return result;
+            return GetStringSession(session, WTS_INFO_CLASS.WTSDomainName) + "\\" + GetStringSession(session, WTS_INFO_CLASS.WTSUserName);
         }
 
         /// <summary>
