@@ -17,7 +17,7 @@ namespace Com.Ixrevio.Iluton
         static IlutonLogger logger = IlutonLogger.GetLogger("IlutonConfiguare");
 
 
-        #region Iluton_Tag_0000000000000000
+        #region Iluton Tag Source
 
         private const string IlutonTag_Source = @"ILUTon\" + IlutonTag_Source_Name;
         private const string IlutonTag_Source_Name = "{BB280629-0704-4A1B-8E1C-9B6717E70434}";
@@ -216,7 +216,7 @@ namespace Com.Ixrevio.Iluton
             if (sids == null || sids.Count == 0) return new List<string>();
             // Keeps only subkey names that look like SIDs, so other subkeys under the user key are
             // never treated as users.
-            return sids.Where(s => RegexContanst.SID.IsMatch(s)).ToList() ?? new List<string>();
+            return sids.Where(s => RegexContanst.SID.IsMatch(s)).ToList();
         }
 
         public static List<IlutonTagLicense> GetIlutonTagConfiguare(string sid)
@@ -226,7 +226,7 @@ namespace Com.Ixrevio.Iluton
             // Tag IDs are stored as value names of exactly 16 uppercase hex digits (the X16
             // format). The length filter separates them from the GUID-named values in the same
             // key, which are 38 characters long.
-            IEnumerable<Int64> ids = GetListValues(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid).Where(s => s.Length == 16).Select(id => Convert.ToInt64(id, 16));
+            IEnumerable<Int64> ids = GetListValues(IlutonUser_Source + @"\" + sid).Where(s => s.Length == 16).Select(id => Convert.ToInt64(id, 16));
             List<IlutonTagLicense> tags = new List<IlutonTagLicense>();
             foreach (var id in ids)
             {
@@ -254,7 +254,7 @@ namespace Com.Ixrevio.Iluton
                 }
                 else
                 {
-                    var listName = GetListValues(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid);
+                    var listName = GetListValues(IlutonUser_Source + @"\" + sid);
                     var ids = listName.Where(s => s.Length == 16).Select(id => Convert.ToUInt64(id, 16));
                     Dictionary<ulong, string> idNames = new Dictionary<ulong, string>();
                     if ((GetPassword(sid)?.Length ?? 0) != 0)
@@ -286,7 +286,7 @@ namespace Com.Ixrevio.Iluton
                     return 0;
                 // The selected ID is stored as a hex string. A missing value converts to 0, and 0
                 // is also the result for an unknown user or on error.
-                return Convert.ToInt64(GetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, IlutonTag_Selected) as string, 16);
+                return Convert.ToInt64(GetValue(IlutonUser_Source + @"\" + sid, IlutonTag_Selected) as string, 16);
             }
             catch (Exception e)
             {
@@ -301,7 +301,7 @@ namespace Com.Ixrevio.Iluton
                 if (string.IsNullOrEmpty(sid)
                     || !ContainSubKey(IlutonUser_Source, sid))
                     return 0;
-                return Convert.ToUInt64(GetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, IlutonTag_Main) as string, 16);
+                return Convert.ToUInt64(GetValue(IlutonUser_Source + @"\" + sid, IlutonTag_Main) as string, 16);
             }
             catch (Exception e)
             {
@@ -315,7 +315,7 @@ namespace Com.Ixrevio.Iluton
             if (string.IsNullOrEmpty(sid)
                 || !ContainSubKey(IlutonUser_Source, sid))
                 return null;
-            return GetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, PasswordKey) as byte[];
+            return GetValue(IlutonUser_Source + @"\" + sid, PasswordKey) as byte[];
         }
 
         public static byte GetLogonState(string sid)
@@ -325,12 +325,12 @@ namespace Com.Ixrevio.Iluton
                 return 0; 
             // The logon state is kept per tag, as a DWORD whose value name is the main tag's hex
             // ID.
-            var mainTag = GetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, IlutonTag_Main) as string;
+            var mainTag = GetValue(IlutonUser_Source + @"\" + sid, IlutonTag_Main) as string;
             {
 
                 if (mainTag!="")
                 {
-                    return Convert.ToByte(GetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, mainTag));
+                    return Convert.ToByte(GetValue(IlutonUser_Source + @"\" + sid, mainTag));
                 }
                 else
                     return 0;
@@ -345,12 +345,12 @@ namespace Com.Ixrevio.Iluton
                 return false;
             // Writes the same state to every tag value of the user. It returns false when the user
             // has no tag values, and failures of individual writes are not reported.
-            List<string> ids = GetListValues(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid);
-            var ids2 = ids.Where(s => s.Length == 16).Select(id => id.ToString());
-            if (ids2.Count() == 0) return false;
-            foreach (var id2 in ids2)
+            List<string> ids = GetListValues(IlutonUser_Source + @"\" + sid);
+            var tagIds = ids.Where(s => s.Length == 16);
+            if (tagIds.Count() == 0) return false;
+            foreach (var tagId in tagIds)
             {
-                SetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, id2, state, RegistryValueKind.DWord);
+                SetValue(IlutonUser_Source + @"\" + sid, tagId, state, RegistryValueKind.DWord);
             }
             return true;
         }
@@ -365,7 +365,7 @@ namespace Com.Ixrevio.Iluton
                 return false;
             if (!ContainSubKey(IlutonUser_Source, sid) && !CreateSubKey(IlutonUser_Source, sid))
                 return false;
-            string source = @"ILUTon\" + IlutonUser_Source_Name + @"\" + sid;
+            string source = IlutonUser_Source + @"\" + sid;
             // The user's tags are the values named by a 16-digit tag id.
             List<string> oldTags = GetListValues(source).Where(s => s.Length == 16).ToList();
             foreach (var oldTag in oldTags)
@@ -376,14 +376,14 @@ namespace Com.Ixrevio.Iluton
             {
                 if (!ContainSubKey(IlutonTag_Source, string.Format("{0:X16}", tag.TagID)) && !CreateSubKey(IlutonTag_Source, string.Format("{0:X16}", tag.TagID)))
                     continue;
-                string taggs = string.Format(@"{0}\{1:X16}", IlutonTag_Source, tag.TagID);
-                SetValue(taggs, IlutonTag_Key, tag.Key, RegistryValueKind.Binary);
-                SetValue(taggs, IlutonTag_Address, tag.Address, RegistryValueKind.Binary);
-                SetValue(taggs, IlutonTag_Name, tag.Name, RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_Email, tag.Email, RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_Note, tag?.Note ?? "", RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_StartDate, tag.StartDate.ToString(), RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_EndDate, tag.EndDate.ToString(), RegistryValueKind.String);
+                string tagSource = string.Format(@"{0}\{1:X16}", IlutonTag_Source, tag.TagID);
+                SetValue(tagSource, IlutonTag_Key, tag.Key, RegistryValueKind.Binary);
+                SetValue(tagSource, IlutonTag_Address, tag.Address, RegistryValueKind.Binary);
+                SetValue(tagSource, IlutonTag_Name, tag.Name, RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_Email, tag.Email, RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_Note, tag?.Note ?? "", RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_StartDate, tag.StartDate.ToString(), RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_EndDate, tag.EndDate.ToString(), RegistryValueKind.String);
                // Registers the tag under the user with logon state 0.
                SetValue(source, string.Format("{0:X16}", tag.TagID), 0, RegistryValueKind.DWord);
 
@@ -402,7 +402,7 @@ namespace Com.Ixrevio.Iluton
                 return false;
             if (!ContainSubKey(IlutonUser_Source, sid) && !CreateSubKey(IlutonUser_Source, sid))
                 return false;
-            string source = @"ILUTon\" + IlutonUser_Source_Name + @"\" + sid;
+            string source = IlutonUser_Source + @"\" + sid;
             // The user's tags are the values named by a 16-digit tag id.
             List<string> oldTags = GetListValues(source).Where(s => s.Length == 16).ToList();
             foreach (var oldTag in oldTags)
@@ -413,14 +413,14 @@ namespace Com.Ixrevio.Iluton
             {
                 if (!ContainSubKey(IlutonTag_Source, string.Format("{0:X16}", tag.TagID)) && !CreateSubKey(IlutonTag_Source, string.Format("{0:X16}", tag.TagID)))
                     continue;
-                string taggs = string.Format(@"{0}\{1:X16}", IlutonTag_Source, tag.TagID);
-                SetValue(taggs, IlutonTag_Key, tag.Key, RegistryValueKind.Binary);
-                SetValue(taggs, IlutonTag_Address, tag.Address, RegistryValueKind.Binary);
-                SetValue(taggs, IlutonTag_Name, tag.Name, RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_Email, tag.Email, RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_Note, tag?.Note ?? "", RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_StartDate, tag.StartDate.ToString(), RegistryValueKind.String);
-                SetValue(taggs, IlutonTag_EndDate, tag.EndDate.ToString(), RegistryValueKind.String);
+                string tagSource = string.Format(@"{0}\{1:X16}", IlutonTag_Source, tag.TagID);
+                SetValue(tagSource, IlutonTag_Key, tag.Key, RegistryValueKind.Binary);
+                SetValue(tagSource, IlutonTag_Address, tag.Address, RegistryValueKind.Binary);
+                SetValue(tagSource, IlutonTag_Name, tag.Name, RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_Email, tag.Email, RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_Note, tag?.Note ?? "", RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_StartDate, tag.StartDate.ToString(), RegistryValueKind.String);
+                SetValue(tagSource, IlutonTag_EndDate, tag.EndDate.ToString(), RegistryValueKind.String);
                 // The byte state is written as a DWORD, and GetLogonState converts it back to a
                 // byte.
                 SetValue(source, string.Format("{0:X16}", tag.TagID), state, RegistryValueKind.DWord);
@@ -444,7 +444,7 @@ namespace Com.Ixrevio.Iluton
             // This runs after the user key check because the SIDSelected setter ignores SIDs
             // without a user key.
             SIDSelected = sid;
-            SetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, IlutonTag_Selected, string.Format("{0:X16}", id), RegistryValueKind.String);
+            SetValue(IlutonUser_Source + @"\" + sid, IlutonTag_Selected, string.Format("{0:X16}", id), RegistryValueKind.String);
             return true;
         }
         public static bool SetPasswordUser(string sid, string password)
@@ -460,7 +460,7 @@ namespace Com.Ixrevio.Iluton
             {
                 encrypted = Encryptor.EncryptStringToBytes_Aes(password);
             }
-            return SetValue(@"ILUTon\" + IlutonUser_Source_Name + @"\" + sid, PasswordKey, encrypted, RegistryValueKind.Binary);
+            return SetValue(IlutonUser_Source + @"\" + sid, PasswordKey, encrypted, RegistryValueKind.Binary);
         }
         public static bool DeleteUserConfiguare(string sid)
         {
@@ -480,7 +480,7 @@ namespace Com.Ixrevio.Iluton
 
         #endregion
 
-        #region Iluton_User_0000000000000000
+        #region Iluton User Source
         private const string IlutonUser_Source = @"ILUTon\" + IlutonUser_Source_Name;
         private const string IlutonUser_Source_Name = "{DAA1238E-3A86-4A7A-977A-5CF9C1928CA4}";
 
@@ -520,7 +520,7 @@ namespace Com.Ixrevio.Iluton
 
 
 
-        #region Iluton_0000000000000000
+        #region Iluton Source
         private const string Iluton_Source = @"ILUTon";
 
         private const string LockControllerAddress_Key = "{FBD53EF2-4958-45D4-9F98-C36FCEFC60D0}";

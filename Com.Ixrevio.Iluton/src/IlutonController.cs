@@ -181,30 +181,30 @@ namespace Com.Ixrevio.Iluton
         {
             CommandLock = new Dictionary<IlutonLockControllerCommand, byte[]>();
             CommandLockParse = new Dictionary<string, IlutonLockControllerCommand>();
-            foreach (var command in Enum.GetValues(typeof(IlutonLockControllerCommand)))
+            foreach (IlutonLockControllerCommand command in Enum.GetValues(typeof(IlutonLockControllerCommand)))
             {
                 Guid code;
                 do
                 {
                     code = Guid.NewGuid();
                 } while (CommandLock.ContainsValue(code.ToByteArray()));
-                CommandLock.Add((IlutonLockControllerCommand)command, Guid.NewGuid().ToByteArray());
-                CommandLockParse.Add(BitConverter.ToString(CommandLock[(IlutonLockControllerCommand)command]), (IlutonLockControllerCommand)command);
+                CommandLock.Add(command, Guid.NewGuid().ToByteArray());
+                CommandLockParse.Add(BitConverter.ToString(CommandLock[command]), command);
             }
         }
         private void UnlockCommandInitialize()
         {
             CommandUnlock = new Dictionary<IlutonUnlockControllerCommand, byte[]>();
             CommandUnlockParse = new Dictionary<string, IlutonUnlockControllerCommand>();
-            foreach (var command in Enum.GetValues(typeof(IlutonUnlockControllerCommand)))
+            foreach (IlutonUnlockControllerCommand command in Enum.GetValues(typeof(IlutonUnlockControllerCommand)))
             {
                 Guid code;
                 do
                 {
                     code = Guid.NewGuid();
                 } while (CommandUnlock.ContainsValue(code.ToByteArray()));
-                CommandUnlock.Add((IlutonUnlockControllerCommand)command, code.ToByteArray());
-                CommandUnlockParse.Add(BitConverter.ToString(CommandUnlock[(IlutonUnlockControllerCommand)command]), (IlutonUnlockControllerCommand)command);
+                CommandUnlock.Add(command, code.ToByteArray());
+                CommandUnlockParse.Add(BitConverter.ToString(CommandUnlock[command]), command);
             }
         }
 
@@ -322,9 +322,9 @@ namespace Com.Ixrevio.Iluton
                         isWorkStationLocked = false;
                         UnlockCommandInitialize();
                         unlockServer.SyncConnectData.Clear();
-                        foreach (var command1 in CommandUnlock)
+                        foreach (var unlockCommand in CommandUnlock)
                         {
-                            unlockServer.SyncConnectData.Add((int)command1.Key, command1.Value);
+                            unlockServer.SyncConnectData.Add((int)unlockCommand.Key, unlockCommand.Value);
                         }
                         timerRecord.Stop();
                         timerRecord.Start();
@@ -370,7 +370,7 @@ namespace Com.Ixrevio.Iluton
                         {
                             isCredentialProviderReady = false;
                             UnlockServerSend(command, Encryptor.EncodingStringToByteArray(sidSelected), BitConverter.GetBytes(tagId));
-                            IlutonConfiguare.SIDSelected = (string)sidSelected.Clone();
+                            IlutonConfiguare.SIDSelected = sidSelected;
                             UpdateConfiguareTag();
                         }
                         break;
@@ -605,7 +605,7 @@ namespace Com.Ixrevio.Iluton
                         if (IlutonConfiguare.GetListSIDConfig().Count == 1)
                         {
                             IlutonConfiguare.SIDSelected = sid;
-                            sidUnlock = (string)sid.Clone();
+                            sidUnlock = sid;
                         }
                         if (!receiverController.IsWorking)
                             UpdateConfiguareTag();
@@ -633,7 +633,7 @@ namespace Com.Ixrevio.Iluton
                         }
                         break;
                     case IlutonLockControllerCommand.GetStateLockWorkStation:
-                        LockServerSend(IlutonLockControllerCommand.GetStateLockWorkStation, new byte[] { (byte)(isWorkStationLocked == null ? 0 : (bool)(isWorkStationLocked) == false ? 1 : 2) });
+                        LockServerSend(IlutonLockControllerCommand.GetStateLockWorkStation, new byte[] { (byte)(isWorkStationLocked == null ? 0 : isWorkStationLocked == false ? 1 : 2) });
                         if (!String.IsNullOrEmpty(IlutonConfiguare.SIDSelected) && (isWorkStationLocked == null || !unlockByIluton))
                             LockServerSend(IlutonLockControllerCommand.LockWorkStation);
                         break;

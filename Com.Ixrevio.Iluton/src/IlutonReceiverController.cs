@@ -113,7 +113,7 @@ namespace Com.Ixrevio.Iluton
 
                 // get DeviceBaseAddress0Ready
                 case IlutonReceiverCommand.DeviceBaseAddress0Ready:
-                    if (!DeviceBaseAddress0Ready_handler(packet.Data)) IsWorking = false;
+                    if (!DeviceBaseAddress0Ready_Handler(packet.Data)) IsWorking = false;
                     else WaitingEvent[IlutonReceiverCommand.DeviceBaseAddress0Ready].Set();
                     break;
 
@@ -285,8 +285,7 @@ namespace Com.Ixrevio.Iluton
         private System.Timers.Timer timerHeartBeat;
         private void TimerHeartBeat_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Timers.Timer t;
-            if (!IsWorking || !((t = sender as System.Timers.Timer) != null)) return;
+            if (!IsWorking || !(sender is System.Timers.Timer t)) return;
 
             if (ilutonReceiver.SendHeartBeat() && WaitingEvent[IlutonReceiverCommand.HeartBeatResponse].WaitOne(packetTimeOut))
             {
@@ -416,7 +415,7 @@ namespace Com.Ixrevio.Iluton
             return addr_conv;
         }
 
-        private bool DeviceBaseAddress0Ready_handler(byte[] data)
+        private bool DeviceBaseAddress0Ready_Handler(byte[] data)
         {
             if (data == null) logger.Error("Packet Data is null");
             else if (data.Length == 4)
