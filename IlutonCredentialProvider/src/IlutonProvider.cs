@@ -288,10 +288,10 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                         }
                     }else
                     {
-                        uint pkgAuth = 9;
+                        uint packFlags = CredentialProviderConstant.CRED_PACK_PROTECTED_CREDENTIALS | CredentialProviderConstant.CRED_PACK_ID_PROVIDER_CREDENTIALS;
                         uint outputBufferSize = 0;
 
-                        if (!CredentialHelpers.CredPackAuthenticationBuffer(pkgAuth, this._pszQualifiedUserName, Password, IntPtr.Zero, ref outputBufferSize)
+                        if (!CredentialHelpers.CredPackAuthenticationBuffer(packFlags, this._pszQualifiedUserName, Password, IntPtr.Zero, ref outputBufferSize)
                             && (CredentialHelpers.GetLastError() == 122))
                         {
                             pcpcs.cbSerialization = outputBufferSize;
@@ -299,7 +299,7 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
 
                             if (pcpcs.rgbSerialization != IntPtr.Zero)
                             {
-                                if (CredentialHelpers.CredPackAuthenticationBuffer(pkgAuth, this._pszQualifiedUserName, Password, pcpcs.rgbSerialization, ref pcpcs.cbSerialization))
+                                if (CredentialHelpers.CredPackAuthenticationBuffer(packFlags, this._pszQualifiedUserName, Password, pcpcs.rgbSerialization, ref pcpcs.cbSerialization))
                                 {
                                     uint authPackage;
                                     hr = CredentialHelpers.RetrieveNegotiateAuthPackage(out authPackage);
@@ -353,7 +353,7 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                     if (rsi.ntsStatus == (NtStatus)ntsStatus && rsi.ntsSubstatus == (NtStatus)ntsSubstatus)
                     {
                         logger.Info(string.Format("rsi.ntsStatus {0}", rsi.ntsStatus));
-                        ppszOptionalStatusText = (string)rsi.Message.Clone();
+                        ppszOptionalStatusText = rsi.Message;
                         pcpsiOptionalStatusIcon = rsi.cpsi;
                         break;
                     }
@@ -366,7 +366,7 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
 
             public int GetUserSid(out string sid)
             {
-                sid = (string)SID.Clone();
+                sid = SID;
                 return HRESULT._S_OK;
             }
 
@@ -400,10 +400,10 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
                     _fIsLocalUser = (pID == CredentialProviderConstant.Identity_LocalUserProvider);
                     _cpus = cpus;
                     pCredUser.GetStringValue(ref PKEY_Identity_QualifiedUserName, out string pszUserName);
-                    _pszQualifiedUserName = (string)pszUserName.Clone();
+                    _pszQualifiedUserName = pszUserName;
                     pCredUser.GetSid(out string sid);
                     logger.Info(pID.ToString() + "|" + pszUserName + "|" +sid);
-                    SID = (string)sid.Clone();
+                    SID = sid;
                     string[] username = _pszQualifiedUserName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                     if (username.Length == 2)
                     {
@@ -558,9 +558,9 @@ out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
             if (dwIndex < IlutonCredential.CredProvFieldDescriptors.Count)
             {
                 // LogonUI frees the descriptor with CoTaskMemFree.
-                IntPtr wow = Marshal.AllocCoTaskMem(Marshal.SizeOf(IlutonCredential.CredProvFieldDescriptors[dwIndex]));
-                Marshal.StructureToPtr(IlutonCredential.CredProvFieldDescriptors[dwIndex], wow, fDeleteOld: false);
-                Marshal.StructureToPtr(wow, ppcpfd, fDeleteOld: false);
+                IntPtr descriptor = Marshal.AllocCoTaskMem(Marshal.SizeOf(IlutonCredential.CredProvFieldDescriptors[dwIndex]));
+                Marshal.StructureToPtr(IlutonCredential.CredProvFieldDescriptors[dwIndex], descriptor, fDeleteOld: false);
+                Marshal.StructureToPtr(descriptor, ppcpfd, fDeleteOld: false);
                 return 0;
             }
             else
