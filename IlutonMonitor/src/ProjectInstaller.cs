@@ -74,12 +74,12 @@ namespace Com.Ixrevio.Iluton
         {
             try
             {
-                var ServiceInstaller = new ServiceInstaller();
-                ServiceInstaller.Context = new System.Configuration.Install.InstallContext();
-                ServiceInstaller.ServiceName = service;
+                var serviceInstaller = new ServiceInstaller();
+                serviceInstaller.Context = new System.Configuration.Install.InstallContext();
+                serviceInstaller.ServiceName = service;
                 // A null saved state is passed, since these services were not recorded by this
                 // install. Failures are only shown to the user and are not rethrown.
-                ServiceInstaller.Uninstall(null);
+                serviceInstaller.Uninstall(null);
             }
             catch (Exception e)
             {

@@ -27,11 +27,11 @@ namespace IWshRuntimeLibrary
         void _VtblGap2_1();
         [DispId(0x3ed)]
         string TargetPath { [return: MarshalAs(UnmanagedType.BStr)] [MethodImpl(MethodImplOptions.InternalCall), DispId(0x3ed)] get; [param: In, MarshalAs(UnmanagedType.BStr)] [MethodImpl(MethodImplOptions.InternalCall), DispId(0x3ed)] set; }
+        void _VtblGap3_5();
         /// <summary>
         /// Writes the .lnk file to the path given to CreateShortcut. Nothing is saved to disk until
         /// this is called.
         /// </summary>
-        void _VtblGap3_5();
         [MethodImpl(MethodImplOptions.InternalCall), DispId(0x7d1)]
         void Save();
     }
