@@ -7,7 +7,7 @@ using System.Windows.Controls;
 namespace Com.Ixrevio.Iluton.IlutonConsole
 {
     /// <summary>
-    /// Interaction logic for ExportLog.xaml
+    /// Interaction logic for ExportLogWindow.xaml
     /// </summary>
     public partial class ExportLogWindow : Window, INotifyPropertyChanged
     {

@@ -33,7 +33,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             Name = t.Name;
             Note = t.Note;
 
-            SID = (string)sid?.Clone();
+            SID = sid;
             
             // An empty password array counts as no password and leaves Password null.
             if (password != null && password.Length > 0)

@@ -72,7 +72,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             if (ViewModel != null)
             {
                 if (ViewModel.CheckSIDUnlock())
-                    ViewModel.SendLocked(new byte[][] { });
+                    ViewModel.SendLocked();
             }
         }
 
@@ -143,7 +143,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                 var ViewModel = this.DataContext as SettingFormModel;
                 if (ViewModel != null)
                 {
-                    ViewModel.SendLocked(new byte[][] { });
+                    ViewModel.SendLocked();
                     ViewModel.Release();
                 }
                 ViewModel_Exit();

@@ -784,8 +784,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                         // the retries neither block this thread nor nest. Retries continue until
                         // Open succeeds, the service stops running, or this session is no longer
                         // the active one.
-                        bool tmpConnect = lockController.Open();
-                        if (!tmpConnect)
+                        if (!lockController.Open())
                         {
                             Task.Delay(500).ContinueWith(t => LockController_ConectionChanged(false));
                         }

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 namespace Com.Ixrevio.Iluton.IlutonConsole
 {
     /// <summary>
-    /// Interaction logic for ExportLog.xaml
+    /// Interaction logic for ExportLogSystem.xaml
     /// </summary>
     public partial class ExportLogSystem : Window, INotifyPropertyChanged
     {
