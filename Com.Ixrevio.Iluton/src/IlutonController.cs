@@ -151,7 +151,7 @@ namespace Com.Ixrevio.Iluton
                 {
                     receiverController.DeviceWorkingChanged -= ReceiverController_DeviceWorkingChanged;
                     receiverController.TagPacketReceived -= ReceiverController_TagPacketReceived;
-                    receiverController.Relese();
+                    receiverController.Release();
                     receiverController = null;
                 }
 

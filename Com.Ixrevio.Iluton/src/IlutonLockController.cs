@@ -26,7 +26,7 @@ namespace Com.Ixrevio.Iluton
 
         public event Action<byte, int, byte> PacketInfoReceived;
 
-        public event Action<bool> ConectionChanged;
+        public event Action<bool> ConnectionChanged;
 
         public event Action<long> LogWorkDiary;
 
@@ -50,11 +50,11 @@ namespace Com.Ixrevio.Iluton
 
         private Dictionary<string, WaitHandleData<List<IlutonTagLicense>>> WaitingEventSetTagConfig = new Dictionary<string, WaitHandleData<List<IlutonTagLicense>>>();
 
-        private Dictionary<string, WaitHandleData<ulong>> WaittingEventTagIDSelected = new Dictionary<string, WaitHandleData<ulong>>();
+        private Dictionary<string, WaitHandleData<ulong>> WaitingEventTagIDSelected = new Dictionary<string, WaitHandleData<ulong>>();
 
-        private Dictionary<string, WaitHandleData<ulong>> WaittingEventTagIDMain = new Dictionary<string, WaitHandleData<ulong>>();
+        private Dictionary<string, WaitHandleData<ulong>> WaitingEventTagIDMain = new Dictionary<string, WaitHandleData<ulong>>();
 
-        private Dictionary<ulong, WaitHandleData<IlutonTagLicense>> WaittingEventIlutonTag = new Dictionary<ulong, WaitHandleData<IlutonTagLicense>>();
+        private Dictionary<ulong, WaitHandleData<IlutonTagLicense>> WaitingEventIlutonTag = new Dictionary<ulong, WaitHandleData<IlutonTagLicense>>();
 
         int ArrivedLockCommandCount = 0;
         int MAX_CMD_ARRIVED_SECONDS = 10; // Second
@@ -143,7 +143,7 @@ namespace Com.Ixrevio.Iluton
 
         private void LockClient_ConnectionChanged(bool state)
         {
-            ConectionChanged?.Invoke(state);
+            ConnectionChanged?.Invoke(state);
         }
 
         private bool LockClientSend(IlutonLockControllerCommand command, params byte[][] datas)
@@ -447,7 +447,7 @@ namespace Com.Ixrevio.Iluton
 
                         SID = Encryptor.EncodingByteArrayToString(datas[1]);
                         {
-                            if (WaittingEventTagIDSelected.ContainsKey(SID)) WaittingEventTagIDSelected[SID].Set(BitConverter.ToUInt64(datas[2], 0));
+                            if (WaitingEventTagIDSelected.ContainsKey(SID)) WaitingEventTagIDSelected[SID].Set(BitConverter.ToUInt64(datas[2], 0));
                         }
 
                         break;
@@ -470,7 +470,7 @@ namespace Com.Ixrevio.Iluton
 
                         SID = Encryptor.EncodingByteArrayToString(datas[1]);
                         {
-                            if (WaittingEventTagIDMain.ContainsKey(SID)) WaittingEventTagIDMain[SID].Set(BitConverter.ToUInt64(datas[2], 0));
+                            if (WaitingEventTagIDMain.ContainsKey(SID)) WaitingEventTagIDMain[SID].Set(BitConverter.ToUInt64(datas[2], 0));
                         }
 
                         break;
@@ -493,7 +493,7 @@ namespace Com.Ixrevio.Iluton
 
                         UInt64 tagId = BitConverter.ToUInt64(datas[1], 0);
                         {
-                            if (WaittingEventIlutonTag.ContainsKey(tagId)) WaittingEventIlutonTag[tagId].Set(Encryptor.ByteArrayToObject<IlutonTagLicense>(datas[2]));
+                            if (WaitingEventIlutonTag.ContainsKey(tagId)) WaitingEventIlutonTag[tagId].Set(Encryptor.ByteArrayToObject<IlutonTagLicense>(datas[2]));
                         }
 
                         break;
@@ -730,18 +730,18 @@ namespace Com.Ixrevio.Iluton
         {
             id = 0;
 
-            if (!WaittingEventTagIDMain.ContainsKey(sid)) WaittingEventTagIDMain.Add(sid, new WaitHandleData<UInt64>());
+            if (!WaitingEventTagIDMain.ContainsKey(sid)) WaitingEventTagIDMain.Add(sid, new WaitHandleData<UInt64>());
 
-            return LockClientSend(IlutonLockControllerCommand.GetTagIDMain, Encryptor.EncodingStringToByteArray(sid)) && WaittingEventTagIDMain[sid].WaitOne(TimeOutWait, out id);
+            return LockClientSend(IlutonLockControllerCommand.GetTagIDMain, Encryptor.EncodingStringToByteArray(sid)) && WaitingEventTagIDMain[sid].WaitOne(TimeOutWait, out id);
         }
 
         public bool GetIlutonTag(UInt64 id, out IlutonTagLicense tag)
         {
             tag = null;
 
-            if (!WaittingEventIlutonTag.ContainsKey(id)) WaittingEventIlutonTag.Add(id, new WaitHandleData<IlutonTagLicense>());
+            if (!WaitingEventIlutonTag.ContainsKey(id)) WaitingEventIlutonTag.Add(id, new WaitHandleData<IlutonTagLicense>());
 
-            return LockClientSend(IlutonLockControllerCommand.GetIlutonTag, BitConverter.GetBytes(id)) && WaittingEventIlutonTag[id].WaitOne(TimeOutWait, out tag);
+            return LockClientSend(IlutonLockControllerCommand.GetIlutonTag, BitConverter.GetBytes(id)) && WaitingEventIlutonTag[id].WaitOne(TimeOutWait, out tag);
         }
 
         public bool GetListSIDConfig(out List<string> listSID)
@@ -822,9 +822,9 @@ namespace Com.Ixrevio.Iluton
         {
             id = 0;
 
-            if (!WaittingEventTagIDSelected.ContainsKey(sid)) WaittingEventTagIDSelected.Add(sid, new WaitHandleData<UInt64>());
+            if (!WaitingEventTagIDSelected.ContainsKey(sid)) WaitingEventTagIDSelected.Add(sid, new WaitHandleData<UInt64>());
 
-            return LockClientSend(IlutonLockControllerCommand.GetTagIDSelected, Encryptor.EncodingStringToByteArray(sid)) && WaittingEventTagIDSelected[sid].WaitOne(TimeOutWait, out id);
+            return LockClientSend(IlutonLockControllerCommand.GetTagIDSelected, Encryptor.EncodingStringToByteArray(sid)) && WaitingEventTagIDSelected[sid].WaitOne(TimeOutWait, out id);
         }
 
         public void LockWindow()

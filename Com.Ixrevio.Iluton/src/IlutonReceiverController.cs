@@ -187,7 +187,7 @@ namespace Com.Ixrevio.Iluton
             ilutonReceiver.Release();
         }
 
-        public void Relese()
+        public void Release()
         {
             StopListen();
             if (ilutonReceiver != null)

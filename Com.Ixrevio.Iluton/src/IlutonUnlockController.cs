@@ -80,7 +80,7 @@ namespace Com.Ixrevio.Iluton
 
         private Dictionary<IlutonUnlockControllerCommand, WaitHandleData<byte[][]>> WaitingEvent = new Dictionary<IlutonUnlockControllerCommand, WaitHandleData<byte[][]>>();
 
-        private Dictionary<string, WaitHandleData<UInt64>> WaittingEventTagIDSelected = new Dictionary<string, WaitHandleData<UInt64>>();
+        private Dictionary<string, WaitHandleData<UInt64>> WaitingEventTagIDSelected = new Dictionary<string, WaitHandleData<UInt64>>();
 
         private void UnlockClient_ConnectionChanged(bool state)
         {
@@ -237,8 +237,8 @@ namespace Com.Ixrevio.Iluton
                         }
 
                         string sid = Encryptor.EncodingByteArrayToString(datas[1]);
-                        if (this.WaittingEventTagIDSelected.ContainsKey(sid))
-                            this.WaittingEventTagIDSelected[sid].Set(BitConverter.ToUInt64(datas[2], 0));
+                        if (this.WaitingEventTagIDSelected.ContainsKey(sid))
+                            this.WaitingEventTagIDSelected[sid].Set(BitConverter.ToUInt64(datas[2], 0));
                         break;
                     }
                 case IlutonUnlockControllerCommand.RequestUpdatePassword:
@@ -312,12 +312,12 @@ namespace Com.Ixrevio.Iluton
         public bool GetTagIDSelected(string sid, out UInt64 id)
         {
             id = 0;
-            if (!this.WaittingEventTagIDSelected.ContainsKey(sid))
-                this.WaittingEventTagIDSelected.Add(sid, new WaitHandleData<UInt64>());
+            if (!this.WaitingEventTagIDSelected.ContainsKey(sid))
+                this.WaitingEventTagIDSelected.Add(sid, new WaitHandleData<UInt64>());
 
             return this.UnlockClientSend(IlutonUnlockControllerCommand.GetTagIDSelected,
                 Encryptor.EncodingStringToByteArray(sid))
-                && this.WaittingEventTagIDSelected[sid].WaitOne(TimeOutWait, out id);
+                && this.WaitingEventTagIDSelected[sid].WaitOne(TimeOutWait, out id);
         }
 
         public bool SetTagSelected(string sid, UInt64 id)

@@ -203,7 +203,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
 
             lockController = new IlutonLockController();
             lockController.DeviceWorkingChanged += LockController_DeviceWorkingChanged;
-            lockController.ConectionChanged += LockController_ConectionChanged;
+            lockController.ConnectionChanged += LockController_ConnectionChanged;
             lockController.LogWorkDiary += LockController_LogWorkDiary;
             lockController.IlutonControllerStop += LockController_IlutonControllerStop;
             lockController.CheckStatusCardAction += LockController_CheckStatusCardAction;
@@ -730,7 +730,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
             }
         }
 
-        private void LockController_ConectionChanged(bool state)
+        private void LockController_ConnectionChanged(bool state)
         {
             _Param.NamedPipeConnection = state;
             try
@@ -786,7 +786,7 @@ namespace Com.Ixrevio.Iluton.IlutonConsole
                         // the active one.
                         if (!lockController.Open())
                         {
-                            Task.Delay(500).ContinueWith(t => LockController_ConectionChanged(false));
+                            Task.Delay(500).ContinueWith(t => LockController_ConnectionChanged(false));
                         }
                     }
 
