@@ -260,10 +260,7 @@ namespace Com.Ixrevio.Iluton
         private void StartUnlockServer()
         {
             if (unlockServer == null) return;
-            if (unlockServer.Open(IlutonConfiguare.UnlockControllerAddress, "Unlock"))
-            {
-            }
-            else
+            if (!unlockServer.Open(IlutonConfiguare.UnlockControllerAddress, "Unlock"))
             {
                 IlutonConfiguare.UnlockControllerAddress = Guid.NewGuid().ToString();
                 StartUnlockServer();
@@ -273,10 +270,7 @@ namespace Com.Ixrevio.Iluton
         private void StartLockServer()
         {
             if (lockServer == null) return;
-            if (lockServer.Open(IlutonConfiguare.LockControllerAddress, "Lock"))
-            {
-            }
-            else
+            if (!lockServer.Open(IlutonConfiguare.LockControllerAddress, "Lock"))
             {
                 IlutonConfiguare.LockControllerAddress = Guid.NewGuid().ToString();
                 StartLockServer();

@@ -837,7 +837,7 @@ namespace Com.Ixrevio.Iluton
                 return;
             }
 
-            LockClientSend(IlutonLockControllerCommand.Locked, new byte[][] { new byte[] { 0x01 } });
+            LockClientSend(IlutonLockControllerCommand.Locked, new byte[] { 0x01 });
         }
 
         public void SendRequestPassword()
