@@ -10,7 +10,7 @@ using System.Timers;
 namespace Com.Ixrevio.Iluton
 {
     [ComVisible(true)]
-    [Guid("5FD3D285-0DD9-4362-8855-E0ABAACD4AF6")]
+    [Guid(CredentialProviderConstant.CLSID_ILUTonProvider2String)]
     [ClassInterface(ClassInterfaceType.None)]
     [ProgId("IlutonCredentialProvider.IlutonProvider")]
     public class IlutonProvider : ICredentialProvider, ICredentialProviderSetUserArray

@@ -38,16 +38,16 @@ namespace Com.Ixrevio.Iluton
             {
                 if (Environment.OSVersion.Version.Minor == 1)
                 {
-                    ProviderGuid = "{FF032558-38DA-4472-B969-31A636B7E5C7}";
+                    ProviderGuid = "{" + CredentialProviderConstant.CLSID_ILUTonProvider1String + "}";
                 }
                 else if (Environment.OSVersion.Version.Minor == 3)
                 {
-                    ProviderGuid = "{5FD3D285-0DD9-4362-8855-E0ABAACD4AF6}";
+                    ProviderGuid = "{" + CredentialProviderConstant.CLSID_ILUTonProvider2String + "}";
                 }
             }
             else
             {
-                ProviderGuid = "{5FD3D285-0DD9-4362-8855-E0ABAACD4AF6}";
+                ProviderGuid = "{" + CredentialProviderConstant.CLSID_ILUTonProvider2String + "}";
             }
         }
 
