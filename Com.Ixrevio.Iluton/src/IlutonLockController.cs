@@ -199,24 +199,24 @@ namespace Com.Ixrevio.Iluton
 
             try
             {
-                Dictionary<IlutonLockControllerCommand, byte[]> tmpCommandLock = new Dictionary<IlutonLockControllerCommand, byte[]>();
+                Dictionary<IlutonLockControllerCommand, byte[]> receivedCommands = new Dictionary<IlutonLockControllerCommand, byte[]>();
                 foreach (var command in CommandLock.Keys)
                 {
-                    int temp = (int)command;
-                    if (data.ContainsKey(temp) == false)
+                    int id = (int)command;
+                    if (data.ContainsKey(id) == false)
                     {
                         logger.Error(String.Format("SyncConnectData dose not contain {0}", command));
 
                         return false;
                     }
 
-                    tmpCommandLock.Add(command, data[temp]);
+                    receivedCommands.Add(command, data[id]);
                 }
 
                 CommandLockParse.Clear();
-                foreach (var command in tmpCommandLock.Keys)
+                foreach (var command in receivedCommands.Keys)
                 {
-                    CommandLock[command] = (byte[])tmpCommandLock[command].Clone();
+                    CommandLock[command] = (byte[])receivedCommands[command].Clone();
 
                     CommandLockParse.Add(BitConverter.ToString(CommandLock[command]), command);
                 }
